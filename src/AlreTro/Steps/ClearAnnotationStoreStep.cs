@@ -1,0 +1,11 @@
+using Mono.Linker.Steps;
+
+namespace AlreTro.Steps
+{
+    class ClearAnnotationStoreStep
+    {
+        public ClearAnnotationStoreStep()
+        {
+        }
+    }
+}

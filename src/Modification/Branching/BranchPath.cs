@@ -1,0 +1,62 @@
+using System.Diagnostics;
+using Mono.Cecil.Cil;
+
+namespace AlreTro.Modification.Branching
+{
+    [DebuggerDisplay("{Branch}=>{Next}")]
+    public class BranchPath
+    {
+        /// <summary>
+        /// The instruction a branch instruction points to
+        /// </summary>
+        public readonly Instruction Branch;
+
+        /// <summary>
+        /// The instruction that immediately follows the branch instruction in control flow if it doesn't branch
+        /// to the Branch instruction.
+        /// </summary>
+        public readonly Instruction Next;
+
+        public BranchPath(Instruction branch, Instruction next)
+        {
+            Branch = branch;
+            Next = next;
+        }
+
+        public override bool Equals(object obj)
+        {
+            if (obj == null)
+                return false;
+
+            var target = obj as BranchPath;
+            if (target == null)
+                return false;
+
+            return Branch == target.Branch && Next == target.Next;
+        }
+
+        public override int GetHashCode()
+        {
+            unchecked
+            {
+                int hash = 17;
+                hash = hash * 23 + Branch.GetHashCode();
+                hash = hash * 23 + Next.GetHashCode();
+                return hash;
+            }
+        }
+
+        public static bool operator ==(BranchPath left, BranchPath right)
+        {
+            if (ReferenceEquals(left, null) || ReferenceEquals(right, null))
+                return ReferenceEquals(left, right);
+
+            return left.Branch == right.Branch && left.Next == right.Next;
+        }
+
+        public static bool operator !=(BranchPath left, BranchPath right)
+        {
+            return !(left == right);
+        }
+    }
+}
