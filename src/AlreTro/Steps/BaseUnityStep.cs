@@ -19,5 +19,7 @@ namespace AlreTro.Steps
         {
             get { return Context.Annotations; }
         }
+
+        public UnityTracer Tracer => Context.Tracer;
     }
 }

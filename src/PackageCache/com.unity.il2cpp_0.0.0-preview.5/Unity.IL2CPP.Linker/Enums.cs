@@ -20,7 +20,7 @@ namespace AlreTro
 
     public enum StubAction
     {
-        None, IfNotUsed, Force
+        None, IfNotUsed, Force, Always
     }
 
     public enum UnityRootResolutionStrategy
