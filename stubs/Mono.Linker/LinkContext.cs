@@ -111,7 +111,7 @@ namespace Mono.Linker
         public AssemblyDefinition Resolve(string name)
         {
             if (!File.Exists(name))
-                return Resolve(new AssemblyNameReference(name, new Version()));
+                return Resolve(new AssemblyNameReference(SimpleName(name), new Version()));
 
             var path = Path.GetFullPath(name);
             var assembly = Resolver.AssemblyCache.Values.FirstOrDefault(a => IsFromFile(a, path));
@@ -259,6 +259,15 @@ namespace Mono.Linker
                 default:
                     return new AssemblyNameReference(Path.GetFileNameWithoutExtension(scope.Name), new Version());
             }
+        }
+
+        // "dir/Foo.dll" that is not there is looked for as "Foo" in the search directories.
+        static string SimpleName(string name)
+        {
+            var extension = Path.GetExtension(name).ToLowerInvariant();
+            if (extension != ".dll" && extension != ".exe" && extension != ".winmd")
+                return name;
+            return Path.GetFileNameWithoutExtension(name);
         }
 
         static bool IsFromFile(AssemblyDefinition assembly, string path)

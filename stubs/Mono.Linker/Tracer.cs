@@ -2,6 +2,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Text;
 using System.Xml;
 using Mono.Cecil;
 
@@ -67,7 +68,7 @@ namespace Mono.Linker
 
             using (var file = File.Create(DependenciesFileName))
             using (var zip = new GZipStream(file, CompressionMode.Compress))
-            using (var writer = XmlWriter.Create(zip, new XmlWriterSettings { Indent = true }))
+            using (var writer = XmlWriter.Create(zip, new XmlWriterSettings { Indent = true, Encoding = new UTF8Encoding(false) }))
             {
                 writer.WriteStartDocument();
                 writer.WriteStartElement("dependencies");

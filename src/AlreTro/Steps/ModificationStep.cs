@@ -90,7 +90,7 @@ namespace AlreTro.Steps
 				{
 					Enqueue(method);
 				}
-				else if (outcome == PassResult.Unmodified)
+				else if (outcome == PassResult.NoneAvailable)
 				{
 					_completed.Add(method);
 				}

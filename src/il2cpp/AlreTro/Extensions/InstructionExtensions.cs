@@ -318,6 +318,15 @@ namespace AlreTro.Modification.Extensions
 			return true;
 		}
 
+		public static bool IsLdcZero(this Instruction instruction)
+		{
+			if (instruction.TryGetOperandAsInt(out var intValue))
+				return intValue == 0;
+			if (instruction.TryGetOperandAsLong(out var longValue))
+				return longValue == 0;
+			return false;
+		}
+
 		public static bool IsLdcFloatAny(this Instruction instruction)
 		{
 			if (!instruction.IsLdcFloat32())

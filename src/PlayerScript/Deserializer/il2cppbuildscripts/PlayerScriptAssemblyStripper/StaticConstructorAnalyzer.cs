@@ -97,7 +97,7 @@ namespace AlreTro.Modification
 			{
 				if (type.HasMethods)
 					foreach (var method in type.Methods)
-						if (method.IsStaticConstructor && !method.EmptyBody())
+						if (method.IsConstructor && method.IsStatic && !method.EmptyBody())
 							yield return method;
 
 				if (type.BaseType == null)

@@ -4,12 +4,10 @@ using System.Collections.Generic;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
 using Unity.IL2CPP.Portability;
-using AlreTro.Extensions;
 using AlreTro.Modification;
 using AlreTro.Modification.Branching;
 using AlreTro.Modification.ExceptionHandlers;
 using AlreTro.Modification.Extensions;
-using AlreTro.Policy;
 using Unity.Options;
 
 namespace AlreTro.Steps.Modification

@@ -96,7 +96,7 @@ namespace AlreTro.Steps.Modification
 					return true;
 			}
 
-			if (resolved.IsEnum())
+			if (resolved.IsEnum)
 			{
 				if (!instructions[0].IsLdcIntAny())
 					return false;

@@ -8,7 +8,6 @@ using Mono.Cecil;
 using Mono.Linker;
 using NiceIO;
 using Unity.IL2CPP;
-using AlreTro.FeatureSettings;
 using AlreTro.Modification;
 
 namespace AlreTro.Steps.Diagnostic.Reports
