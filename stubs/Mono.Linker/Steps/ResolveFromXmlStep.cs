@@ -292,7 +292,7 @@ namespace Mono.Linker.Steps
 
         protected void AddUnresolveMarker(string signature)
         {
-            Context.LogMessage(MessageImportance.High, "Unresolved entry in {0}: {1}", _xmlDocumentLocation, signature);
+            Context.LogMessage("Unresolved entry in {0}: {1}", _xmlDocumentLocation, signature);
         }
 
         protected static string GetAttribute(XPathNavigator nav, string attribute)

@@ -17,7 +17,8 @@ namespace Mono.Linker.Steps
     //   marked (MarkStep marks the constructor of each attribute it keeps), forwarders to unmarked types;
     // - then, in every written linked or saved assembly, the assembly references nothing uses any more
     //   (ReferenceRemoved), and with cleanupModules the unused module references.
-    // Copied assemblies are written as they were read, so they are left alone.
+    // Copied assemblies are written as they were read, so they are left alone. ElementRemoved is called for removed
+    // types (and their nested types), fields, methods, properties, events and forwarders, before they are detached.
     public class SweepStep : BaseStep
     {
         readonly bool _cleanupModules;

@@ -23,7 +23,7 @@ namespace AlreTro.Steps.Modification
 
             // SmartILProcessor.RemoveLocal turns an ldloca(.s) of a local whose index ends up below 4 into ldloc.N,
             // so leave bodies that take the address of such a local as they are
-            if (false && usages.Any(ins => IsLoadLocalAddress(ins) && ((VariableDefinition)ins.Operand).Index < 4 + unused.Length))
+            if (usages.Any(ins => IsLoadLocalAddress(ins) && ((VariableDefinition)ins.Operand).Index < 4 + unused.Length))
                 return PassResult.NoneAvailable;
 
             using var editor = Edit();
