@@ -51,6 +51,7 @@ namespace AlreTro.Steps.Modification
                     if (instructions[0].CollectForwardUntil(evaluationResult.CallInstructionItself).Skip(1).Any(Inspector.Scan.IsTargeted))
                         continue;
 
+                    // two calls can share a dup'ed load: the second waits for the next pass
                     if (instructions.Any(removed.Contains))
                         continue;
 

@@ -3,7 +3,6 @@ using Mono.Cecil;
 using Mono.Cecil.Cil;
 using Mono.Collections.Generic;
 using AlreTro.Modification;
-using AlreTro.Modification.Extensions;
 
 namespace AlreTro.Steps.Modification
 {
@@ -28,6 +27,10 @@ namespace AlreTro.Steps.Modification
                         continue;
 
                     if (!AllowedToRemoveCall(call))
+                        continue;
+
+                    // a field made public in an assembly that is not linked would stay private in the output
+                    if (result.MakePublic && !AssemblyUtils.AllowBodyModificationForAssemblyAction(Context, result.ResolvedFieldDefinition.Module.Assembly))
                         continue;
 
                     var evaluationResult = Inspector.StackEvaluator.EvaluateForCall(call);
