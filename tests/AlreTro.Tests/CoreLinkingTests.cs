@@ -25,5 +25,21 @@ public static class Program { public static void Main() { System.Console.WriteLi
             Assert.False(File.Exists(Path.Combine(OutDir, "mscorlib.dll")));
             Assert.Equal("used", RunUnderMono(Path.Combine(OutDir, "App.exe")).Trim());
         }
+
+        [Fact]
+        public void ATypeCreatedThroughANewConstraintKeepsItsDefaultConstructor()
+        {
+            var exe = Compile("App.exe", @"
+public class Made { public Made() { System.Console.WriteLine(""made""); } }
+public static class Program
+{
+    static T Create<T>() where T : new() { return new T(); }
+    public static void Main() { Create<Made>(); }
+}");
+
+            Assert.Equal(0, Link("-a", exe, "-d", MonoLib, "-o", OutDir, "-l", "none"));
+
+            Assert.Equal("made", RunUnderMono(Path.Combine(OutDir, "App.exe")).Trim());
+        }
     }
 }

@@ -340,8 +340,7 @@ namespace Mono.Linker.Steps
                 case GenericParameter _:
                     return null;
                 case GenericInstanceType instance:
-                    foreach (var argument in instance.GenericArguments)
-                        MarkType(argument);
+                    MarkGenericArguments(instance, ResolveTypeDefinition(instance.ElementType));
                     return MarkType(instance.ElementType);
                 case FunctionPointerType function:
                     MarkType(function.ReturnType);
@@ -374,10 +373,7 @@ namespace Mono.Linker.Steps
                 return null;
 
             if (reference is GenericInstanceMethod instance)
-            {
-                foreach (var argument in instance.GenericArguments)
-                    MarkType(argument);
-            }
+                MarkGenericArguments(instance, ResolveMethodDefinition(instance.ElementMethod));
 
             // Get/Set/Address/.ctor of arrays have no definition.
             var declaringType = reference.DeclaringType;
@@ -443,6 +439,17 @@ namespace Mono.Linker.Steps
             MarkPropertyOnly(prop);
             MarkMethod(prop.GetMethod);
             MarkMethod(prop.SetMethod);
+        }
+
+        // A `new()` constraint lets the generic code create the argument: its default constructor is used.
+        void MarkGenericArguments(IGenericInstance instance, IGenericParameterProvider definition)
+        {
+            for (var i = 0; i < instance.GenericArguments.Count; i++)
+            {
+                var argument = MarkType(instance.GenericArguments[i]);
+                if (definition != null && i < definition.GenericParameters.Count && definition.GenericParameters[i].HasDefaultConstructorConstraint)
+                    MarkDefaultConstructor(argument);
+            }
         }
 
         protected void MarkDefaultConstructor(TypeDefinition type)
