@@ -17,7 +17,7 @@ namespace AlreTro.Steps.Diagnostic
             {
                 var filename = assembly.MainModule.FileName.ToNPath();
 
-                if (!filename.IsRelative)
+                if (!filename.IsRelative || filename.FileExists())
                 {
                     filename.Copy(inputSnapshotRoot.Combine(filename.FileName));
                 }
@@ -67,7 +67,13 @@ namespace AlreTro.Steps.Diagnostic
             }
 
             foreach (var file in Context.GetLinkXmlFilesFromDescriptorDirectory())
-                file.Copy(inputSnapshotRoot.Combine(file.RelativeTo(DescriptorDirectoryUtils.RootDirectory)));
+            {
+                // a descriptor directory outside the shipped ones (-f): keep its folder name, not a path that leads back to the file
+                var relative = file.RelativeTo(DescriptorDirectoryUtils.RootDirectory);
+                if (relative.ToString().StartsWith(".."))
+                    relative = file.RelativeTo(file.Parent.Parent);
+                file.Copy(inputSnapshotRoot.Combine(relative));
+            }
         }
 
         private static void DumpResource(EmbeddedResource resource, NPath outputPath)

@@ -118,7 +118,7 @@ namespace AlreTro.Steps.Diagnostic.Reports
             NPath linkReportDecompressedPath = linkReportPath;
             if (Path.GetExtension(linkReportPath) == ".gz")
             {
-                linkReportDecompressedPath = linkReportPath.Parent.Combine(linkReportPath.FileNameWithoutExtension);
+                linkReportDecompressedPath = Context.DiagnosticsOutputDirectory.Combine(linkReportPath.FileNameWithoutExtension);
 
                 if (!File.Exists(linkReportPath))
                     throw new FileNotFoundException($"Expected the compressed report file to exist at {linkReportPath}");
