@@ -53,7 +53,7 @@ namespace AlreTro
                     if (possibleImplementations.Count() != 1)
                         continue;
                     var callTarget = possibleImplementations.Single();
-                    if (call.Operand != callTarget)
+                    if (operandDefinition != callTarget)
                     {
                         call.Operand = callTarget;
                     }
@@ -78,6 +78,11 @@ namespace AlreTro
             //for a given method definition
             //it returns the methoddefinitions that could be the actual one called at runtime.
             yield return methodDefinition;
+            foreach (var @override in _context.Annotations.GetOverrides(methodDefinition) ?? new List<MethodDefinition>())
+            {
+                foreach (var implementation in PossibleImplementationsOf(@override))
+                    yield return implementation;
+            }
         }
 
         IEnumerable<AssemblyDefinition> AssembliesToProcess()
