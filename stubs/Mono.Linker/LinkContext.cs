@@ -174,11 +174,13 @@ namespace Mono.Linker
             }
         }
 
+        // "Namespace.Type" or "Namespace.Type, Assembly"
         public TypeDefinition GetType(string fullName)
         {
-            foreach (var assembly in GetAssemblies())
+            var parts = fullName.Split(new[] { ',' }, 2);
+            foreach (var assembly in GetAssemblies().Where(a => parts.Length == 1 || a.Name.Name == parts[1].Trim()))
             {
-                var type = assembly.MainModule.GetType(fullName);
+                var type = assembly.MainModule.GetType(parts[0].Trim());
                 if (type != null)
                     return type;
             }

@@ -60,9 +60,13 @@ namespace AlreTro
 
         public static IEnumerable<FieldDefinition> AllFieldsOfPossibleNestedType(UnityLinkContext context, TypeReference fieldType, HashSet<TypeDefinition> processed = null)
         {
-            foreach (var nested in fieldType.Resolve().NestedTypes)
+            var type = fieldType.Resolve();
+            if (type == null)
+                yield break;
+
+            foreach (var nested in new[] { type }.Concat(type.NestedTypes))
             {
-                var fieldsOfNested = AllFieldsOf(context, nested);
+                var fieldsOfNested = AllFieldsOf(context, nested, processed);
                 foreach (var fieldOfNested in fieldsOfNested)
                     yield return fieldOfNested;
             }
@@ -70,6 +74,9 @@ namespace AlreTro
 
         public static IEnumerable<FieldDefinition> AllFieldsOf(UnityLinkContext context, TypeDefinition typeDefinition, HashSet<TypeDefinition> processed = null)
         {
+            if (processed != null && !processed.Add(typeDefinition))
+                yield break;
+
             var typeDefinitionHierarchyChain = HierarchyChainFor(context, typeDefinition);
             foreach (var type in typeDefinitionHierarchyChain)
             {
