@@ -128,6 +128,9 @@ namespace AlreTro.Steps
 
 				if (!LinkerOptions.SkipModificationExceptions)
 					throw;
+
+				// left as it is: its callers would otherwise wait on it for ever
+				_completed.Add(method);
 			}
 			catch (Exception e)
 			{

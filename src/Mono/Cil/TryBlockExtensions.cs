@@ -13,7 +13,8 @@ namespace AlreTro.Modification.Extensions
                 throw new ArgumentException($"Instruction was not a leave instruction : {instruction}");
 
             Instruction leaveDestination = (Instruction) instruction.Operand;
-            InstructionRange leaveScanRange = new InstructionRange(instruction, leaveDestination);
+            // a leave that goes back runs the handlers that follow it: scan to the end of the body
+            InstructionRange leaveScanRange = new InstructionRange(instruction, leaveDestination.OccursBefore(instruction) ? instruction.EndOfBody() : leaveDestination);
 
             List<BetterExceptionHandler> impactedHandlers = new List<BetterExceptionHandler>();
             foreach (Instruction scannedInstruction in leaveScanRange.Sequence)

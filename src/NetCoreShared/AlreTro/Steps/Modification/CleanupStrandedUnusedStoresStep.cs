@@ -35,7 +35,9 @@ namespace AlreTro.Steps.Modification
 
                         //if the instruction is a branch destination replace it wtih a stack pop, otherwise remove the instruction
                         //and the prior one (which is hopefully the loadConstant)
-                        if (Inspector.Scan.IsTargeted(instruction))
+                        //the prior one must push the value alone: not a `ldfld` that pops its object, nor the end of the
+                        //block before a catch, whose store takes the exception
+                        if (Inspector.Scan.IsTargeted(instruction) || !(instruction.Previous.Pops0Pushes1() || instruction.Previous.IsDup()))
                         {
                             editor.Replace(instruction, OpCodes.Pop);
                         }

@@ -21,20 +21,10 @@ namespace AlreTro.Steps.Modification
             if (unused.Length == 0)
                 return PassResult.NoneAvailable;
 
-            // SmartILProcessor.RemoveLocal turns an ldloca(.s) of a local whose index ends up below 4 into ldloc.N,
-            // so leave bodies that take the address of such a local as they are
-            if (usages.Any(ins => IsLoadLocalAddress(ins) && ((VariableDefinition)ins.Operand).Index < 4 + unused.Length))
-                return PassResult.NoneAvailable;
-
             using var editor = Edit();
             foreach (var variable in unused)
                 editor.Remove(variable);
             return editor.Apply();
-        }
-
-        private static bool IsLoadLocalAddress(Instruction ins)
-        {
-            return ins.OpCode.Code == Code.Ldloca || ins.OpCode.Code == Code.Ldloca_S;
         }
     }
 }

@@ -197,7 +197,7 @@ namespace AlreTro.Modification
 						}
 					}
 				}
-				else if (instruction.Operand is VariableDefinition varToRemove)
+				else if (instruction.Operand is VariableDefinition varToRemove && instruction.OpCode.Code != Code.Ldloca && instruction.OpCode.Code != Code.Ldloca_S)
 				{
 					switch (varToRemove.Index)
 					{

@@ -30,6 +30,10 @@ namespace AlreTro.Steps.Modification
 					if (!IsModifiableCall(call, method, out var result))
 						continue;
 
+					// a field made public in an assembly that is not linked would stay private in the output
+					if (result.MakePublic && !AssemblyUtils.AllowBodyModificationForAssemblyAction(Context, result.ResolvedFieldDefinition.Module.Assembly))
+						continue;
+
 					var evaluationResult = Inspector.StackEvaluator.EvaluateForCall(call);
 
 					if (evaluationResult.Failed)

@@ -52,10 +52,6 @@ namespace AlreTro.Steps.Modification
 
         private void RemoveUnreachableInstructions()
         {
-            // Follow() scans forward from a leave to its destination, so it cannot take a leave that goes back
-            if (Inspector.Scan.Branches.Any(ins => ins.IsLeave() && ins.IsBackwardUnconditionalBranch()))
-                return;
-
             // A dead range stays while a branch from outside it still targets it (that branch may be dead code that goes
             // in a later round), or when removing it would cut an exception handler apart.
             while (true)
