@@ -166,7 +166,19 @@ namespace Mono.Linker
         {
             try
             {
-                return type.Resolve();
+                return type?.Resolve();
+            }
+            catch (AssemblyResolutionException)
+            {
+                return null;
+            }
+        }
+
+        public MethodDefinition Resolve(MethodReference method)
+        {
+            try
+            {
+                return method.Resolve();
             }
             catch (AssemblyResolutionException)
             {

@@ -959,9 +959,9 @@ namespace Mono.Linker.Steps
             return null;
         }
 
-        static TMember FindInHierarchy<TMember>(TypeDefinition type, Func<TypeDefinition, TMember> find) where TMember : class
+        TMember FindInHierarchy<TMember>(TypeDefinition type, Func<TypeDefinition, TMember> find) where TMember : class
         {
-            for (var current = type; current != null; current = SafeResolve(current.BaseType))
+            for (var current = type; current != null; current = ResolveTypeDefinition(current.BaseType))
             {
                 var member = find(current);
                 if (member != null)
@@ -971,31 +971,9 @@ namespace Mono.Linker.Steps
             return null;
         }
 
-        static TypeDefinition SafeResolve(TypeReference type)
-        {
-            try
-            {
-                return type?.Resolve();
-            }
-            catch (AssemblyResolutionException)
-            {
-                return null;
-            }
-        }
-
         MethodDefinition ResolveMethodDefinition(MethodReference reference)
         {
-            if (ResolveTypeDefinition(reference.DeclaringType) == null)
-                return null;
-
-            try
-            {
-                return reference.Resolve();
-            }
-            catch (AssemblyResolutionException)
-            {
-                return null;
-            }
+            return ResolveTypeDefinition(reference.DeclaringType) == null ? null : _context.Resolve(reference);
         }
 
         TypeDefinition ResolveExportedType(ExportedType exported)

@@ -134,7 +134,7 @@ namespace Mono.Linker.Steps
                 var interfaces = type.Interfaces;
                 for (var i = interfaces.Count - 1; i >= 0; i--)
                 {
-                    var interfaceType = Resolve(interfaces[i].InterfaceType);
+                    var interfaceType = Context.Resolve(interfaces[i].InterfaceType);
                     if (interfaceType != null && IsLinked(GetAction(interfaceType.Module.Assembly)) && ShouldRemove(interfaceType))
                         interfaces.RemoveAt(i);
                 }
@@ -280,7 +280,7 @@ namespace Mono.Linker.Steps
             var attributes = provider.CustomAttributes;
             for (var i = attributes.Count - 1; i >= 0; i--)
             {
-                var constructor = Resolve(attributes[i].Constructor);
+                var constructor = Context.Resolve(attributes[i].Constructor);
                 if (constructor != null && !Annotations.IsMarked(constructor))
                     attributes.RemoveAt(i);
             }
@@ -368,30 +368,6 @@ namespace Mono.Linker.Steps
         static bool IsWritten(AssemblyAction action)
         {
             return IsLinked(action) || action == AssemblyAction.Copy || action == AssemblyAction.Save;
-        }
-
-        static TypeDefinition Resolve(TypeReference type)
-        {
-            try
-            {
-                return type.Resolve();
-            }
-            catch (AssemblyResolutionException)
-            {
-                return null;
-            }
-        }
-
-        static MethodDefinition Resolve(MethodReference method)
-        {
-            try
-            {
-                return method.Resolve();
-            }
-            catch (AssemblyResolutionException)
-            {
-                return null;
-            }
         }
 
         // The assemblies and modules that what is left of an assembly refers to: the scopes of the type references

@@ -53,7 +53,7 @@ namespace Mono.Linker.Steps
 
             foreach (var implementation in type.Interfaces)
             {
-                var interfaceType = Resolve(implementation.InterfaceType);
+                var interfaceType = Context.Resolve(implementation.InterfaceType);
                 if (interfaceType == null)
                     continue;
 
@@ -70,7 +70,7 @@ namespace Mono.Linker.Steps
         {
             foreach (var level in hierarchy)
             {
-                if (level.Type.Methods.Any(m => m.HasOverrides && m.Overrides.Any(o => o.Name == interfaceMethod.Name && Resolve(o) == interfaceMethod)))
+                if (level.Type.Methods.Any(m => m.HasOverrides && m.Overrides.Any(o => o.Name == interfaceMethod.Name && Context.Resolve(o) == interfaceMethod)))
                     return;
 
                 var implementation = level.Type.Methods.FirstOrDefault(m => m.IsVirtual && !m.IsStatic && m.Name == interfaceMethod.Name && Signature(m, level.Map) == signature);
@@ -86,7 +86,7 @@ namespace Mono.Linker.Steps
         {
             foreach (var reference in method.Overrides)
             {
-                var baseMethod = Resolve(reference);
+                var baseMethod = Context.Resolve(reference);
                 if (baseMethod != null)
                     Record(method, baseMethod);
             }
@@ -105,7 +105,7 @@ namespace Mono.Linker.Steps
             var current = hierarchy[0];
             while (current.Type.BaseType != null)
             {
-                var baseType = Resolve(current.Type.BaseType);
+                var baseType = Context.Resolve(current.Type.BaseType);
                 if (baseType == null)
                     break;
                 current = new Level(baseType, MapArguments(current.Type.BaseType, current.Map));
@@ -156,30 +156,6 @@ namespace Mono.Linker.Steps
                     return TypeName(pinned.ElementType, map);
                 default:
                     return type.FullName;
-            }
-        }
-
-        static TypeDefinition Resolve(TypeReference type)
-        {
-            try
-            {
-                return type.Resolve();
-            }
-            catch (AssemblyResolutionException)
-            {
-                return null;
-            }
-        }
-
-        static MethodDefinition Resolve(MethodReference method)
-        {
-            try
-            {
-                return method.Resolve();
-            }
-            catch (AssemblyResolutionException)
-            {
-                return null;
             }
         }
 
