@@ -81,9 +81,11 @@ namespace AlreTro.Tests
         protected static MethodDefinition Method(AssemblyDefinition assembly, string typeName, string methodName) =>
             Type(assembly, typeName)?.Methods.FirstOrDefault(m => m.Name == methodName);
 
-        protected static string RunUnderMono(string exe, params string[] args)
+        protected static string RunUnderMono(string exe, params string[] args) => RunProcess("mono", new[] { exe }.Concat(args).ToArray());
+
+        protected static string RunProcess(string fileName, params string[] args)
         {
-            var info = new ProcessStartInfo("mono", string.Join(" ", new[] { exe }.Concat(args).Select(a => $"\"{a}\"")))
+            var info = new ProcessStartInfo(fileName, string.Join(" ", args.Select(a => $"\"{a}\"")))
             {
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,

@@ -167,18 +167,8 @@ internal class Internal { public void M() { } }");
             File.Copy(linked, Path.Combine(corlibDir, "mscorlib.dll"));
             Process.Start("chmod", $"+x \"{Path.Combine(prefix, "bin", "mono")}\"").WaitForExit();
 
-            var info = new ProcessStartInfo(Path.Combine(prefix, "bin", "mono"), $"\"{Path.Combine(OutDir, "App.exe")}\"")
-            {
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-                UseShellExecute = false
-            };
-            using (var process = Process.Start(info))
-            {
-                var output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
-                process.WaitForExit();
-                Assert.Equal("on " + Path.Combine(corlibDir, "mscorlib.dll"), output.Trim());
-            }
+            var output = RunProcess(Path.Combine(prefix, "bin", "mono"), Path.Combine(OutDir, "App.exe"));
+            Assert.Equal("on " + Path.Combine(corlibDir, "mscorlib.dll"), output.Trim());
         }
 
         [Fact]
