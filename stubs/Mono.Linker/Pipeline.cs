@@ -15,11 +15,6 @@ namespace Mono.Linker
         readonly List<IStep> _ran = new List<IStep>();
         int _frontInserts;
 
-        public void PrependStep(IStep step)
-        {
-            Insert(0, step);
-        }
-
         public void AppendStep(IStep step)
         {
             _steps.Add(step);
@@ -44,14 +39,6 @@ namespace Mono.Linker
                 throw new InvalidOperationException($"Step {target.FullName} is not in the pipeline, so nothing can be added after it.");
         }
 
-        public void AddStepBefore(IStep target, IStep step)
-        {
-            var index = _steps.IndexOf(target);
-            if (index < 0)
-                throw new InvalidOperationException($"Step {target.GetType().FullName} is not in the pipeline, so nothing can be added before it.");
-            Insert(index, step);
-        }
-
         public void AddStepAfter(IStep target, IStep step)
         {
             var index = _steps.LastIndexOf(target);
@@ -61,29 +48,6 @@ namespace Mono.Linker
                 _steps.Insert(_frontInserts++, step);
             else
                 throw new InvalidOperationException($"Step {target.GetType().FullName} is not in the pipeline, so nothing can be added after it.");
-        }
-
-        public void ReplaceStep(Type target, IStep step)
-        {
-            var index = _steps.FindIndex(s => s.GetType() == target);
-            if (index < 0)
-                throw new InvalidOperationException($"Step {target.FullName} is not in the pipeline, so it cannot be replaced.");
-            _steps[index] = step;
-        }
-
-        public void RemoveStep(Type target)
-        {
-            var index = _steps.FindIndex(s => s.GetType() == target);
-            if (index < 0)
-                return;
-            _steps.RemoveAt(index);
-            if (index < _frontInserts)
-                _frontInserts--;
-        }
-
-        public bool ContainsStep(Type type)
-        {
-            return _steps.Any(s => s.GetType() == type);
         }
 
         public IStep[] GetSteps()
