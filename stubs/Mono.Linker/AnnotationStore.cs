@@ -12,6 +12,7 @@ namespace Mono.Linker
         readonly Dictionary<MethodDefinition, MethodAction> _methodActions = new Dictionary<MethodDefinition, MethodAction>();
         readonly Dictionary<TypeDefinition, TypePreserve> _typePreserves = new Dictionary<TypeDefinition, TypePreserve>();
         readonly HashSet<IMetadataTokenProvider> _marked = new HashSet<IMetadataTokenProvider>();
+        readonly HashSet<CustomAttribute> _markedAttributes = new HashSet<CustomAttribute>();
         readonly HashSet<IMetadataTokenProvider> _processed = new HashSet<IMetadataTokenProvider>();
         readonly Dictionary<MethodDefinition, List<MethodDefinition>> _overrides = new Dictionary<MethodDefinition, List<MethodDefinition>>();
         readonly Dictionary<MethodDefinition, List<MethodDefinition>> _baseMethods = new Dictionary<MethodDefinition, List<MethodDefinition>>();
@@ -77,6 +78,16 @@ namespace Mono.Linker
             return _marked.Contains(provider);
         }
 
+        public void Mark(CustomAttribute attribute)
+        {
+            _markedAttributes.Add(attribute);
+        }
+
+        public bool IsMarked(CustomAttribute attribute)
+        {
+            return _markedAttributes.Contains(attribute);
+        }
+
         public void Processed(IMetadataTokenProvider provider)
         {
             _processed.Add(provider);
@@ -89,14 +100,9 @@ namespace Mono.Linker
 
         public void SetPreserve(TypeDefinition type, TypePreserve preserve)
         {
+            // Fields and methods preserved by two entries are all of it.
             if (_typePreserves.TryGetValue(type, out var existing) && existing != preserve)
-            {
-                if (existing == TypePreserve.Nothing)
-                    existing = preserve;
-                else if (preserve != TypePreserve.Nothing)
-                    existing = TypePreserve.All;
-                preserve = existing;
-            }
+                preserve = TypePreserve.All;
 
             _typePreserves[type] = preserve;
         }

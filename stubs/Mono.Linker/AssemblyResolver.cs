@@ -25,13 +25,5 @@ namespace Mono.Linker
             _cache[assembly.Name.Name] = assembly;
             return assembly;
         }
-
-        protected override void Dispose(bool disposing)
-        {
-            foreach (var assembly in _cache.Values)
-                assembly.Dispose();
-            _cache.Clear();
-            base.Dispose(disposing);
-        }
     }
 }

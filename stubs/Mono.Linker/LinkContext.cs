@@ -75,6 +75,16 @@ namespace Mono.Linker
             _parameters[key] = value;
         }
 
+        public bool HasParameter(string key)
+        {
+            return _parameters.ContainsKey(key);
+        }
+
+        public string GetParameter(string key)
+        {
+            return _parameters.TryGetValue(key, out var value) ? value : null;
+        }
+
         // The assemblies of the framework and of Mono: mscorlib, netstandard, System, System.*, Mono.*,
         // I18N, I18N.*, Accessibility, Microsoft.CSharp, Microsoft.VisualBasic and Microsoft.Win32.*.
         public static bool IsCore(AssemblyNameReference name)

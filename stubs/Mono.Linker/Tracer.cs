@@ -67,8 +67,8 @@ namespace Mono.Linker
             Directory.CreateDirectory(directory);
 
             using (var file = File.Create(DependenciesFileName))
-            using (var zip = new GZipStream(file, CompressionMode.Compress))
-            using (var writer = XmlWriter.Create(zip, new XmlWriterSettings { Indent = true, Encoding = new UTF8Encoding(false) }))
+            using (var stream = DependenciesFileName.EndsWith(".gz") ? new GZipStream(file, CompressionMode.Compress) : (Stream)file)
+            using (var writer = XmlWriter.Create(stream, new XmlWriterSettings { Indent = true, Encoding = new UTF8Encoding(false) }))
             {
                 writer.WriteStartDocument();
                 writer.WriteStartElement("dependencies");

@@ -62,10 +62,6 @@ namespace Unity.IL2CPP.Common
             _set = set;
         }
 
-        public int Count => _set.Count;
-
-        public bool Contains(T item) => _set.Contains(item);
-
         public IEnumerator<T> GetEnumerator() => _set.GetEnumerator();
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

@@ -2,7 +2,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -188,18 +187,6 @@ namespace Unity.Options
                 {
                 }
                 throw new ArgumentException($"Invalid value `{value}` for {option}: expected {(isFlags ? "a comma separated list of " : "one of ")}{string.Join(", ", Enum.GetNames(type))}");
-            }
-
-            if (type.IsPrimitive || type == typeof(decimal))
-            {
-                try
-                {
-                    return Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
-                }
-                catch (Exception e) when (e is FormatException || e is OverflowException)
-                {
-                    throw new ArgumentException($"Invalid value `{value}` for {option}: expected a {type.Name}");
-                }
             }
 
             var custom = customValueParser?.Invoke(type, value);

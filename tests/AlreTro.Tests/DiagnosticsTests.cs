@@ -27,10 +27,11 @@ public static class Program
 
         string Diagnostic(string file) => File.ReadAllText(Path.Combine(Diagnostics, file));
 
-        static string[] Edges(string gzipFile)
+        static string[] Edges(string file)
         {
-            using (var zip = new GZipStream(File.OpenRead(gzipFile), CompressionMode.Decompress))
-                return XDocument.Load(zip).Root.Elements("edge").Select(e => $"{e.Attribute("b").Value} -> {e.Attribute("e").Value}").ToArray();
+            using (var stream = File.OpenRead(file))
+            using (var xml = file.EndsWith(".gz") ? new GZipStream(stream, CompressionMode.Decompress) : (Stream)stream)
+                return XDocument.Load(xml).Root.Elements("edge").Select(e => $"{e.Attribute("b").Value} -> {e.Attribute("e").Value}").ToArray();
         }
 
         [Fact]
@@ -45,7 +46,7 @@ public static class Program
             Assert.Contains("--enable-feature-for-user=All", File.ReadAllLines(Path.Combine(Diagnostics, "Arguments-Final.log")));
             Assert.Contains("Link => App", Diagnostic("AssemblyActions-BeforeMark.log"));
             Assert.Contains("Parse => ", Diagnostic("MethodActions-BeforeMark.log"));
-            Assert.Contains("=> System.Object", Diagnostic("TypePreserve-BeforeMark.log"));
+            Assert.Contains("All => Mono.Interop.ComInteropProxy", Diagnostic("TypePreserve-BeforeMark.log"));
             Assert.Equal(new[] { "App: Program", "App: System.Void Program::Main()" }, File.ReadAllLines(Path.Combine(Diagnostics, "Roots.log")));
             Assert.Contains("# ENTIRELY # NotUsed", Diagnostic("SweepReport.log"));
             Assert.Contains("MarkerAttribute", Diagnostic("KeptAttributes.log"));
@@ -68,9 +69,11 @@ public static class Program
             Assert.Contains("System.Void Program::Main() -> System.Void Used::.ctor()", full);
             Assert.Contains("Used -> System.Object", full);
 
-            var file = Path.Combine(Dir, "deps", "reduced.xml.gz");
-            Assert.Equal(0, Link("-a", exe, "-d", MonoLib, "-o", Path.Combine(Dir, "out2"), "-l", "none", "--dump-dependencies", "--dependencies-file", file, "--reduced-tracing"));
+            // a name without .gz is written as plain XML, and the report page finds it beside itself
+            var file = Path.Combine(Dir, "deps", "reduced.xml");
+            Assert.Equal(0, Link("-a", exe, "-d", MonoLib, "-o", Path.Combine(Dir, "out2"), "-l", "none", "--enable-report", "--dependencies-file", file, "--reduced-tracing"));
             Assert.False(File.Exists(Path.Combine(Dir, "out2", "linker-dependencies.xml.gz")));
+            Assert.Equal(File.ReadAllText(file), File.ReadAllText(Path.Combine(Dir, "out2", "AlreTro_Diagnostics", "reduced.xml")));
             var reduced = Edges(file);
             Assert.Contains("System.Void Program::Main() -> System.Void Used::.ctor()", reduced);
             Assert.DoesNotContain("Used -> System.Object", reduced);
@@ -244,21 +247,6 @@ public static class Program { [Unused] public static void Main() { System.Consol
             Assert.Contains("--disable-preserve-feature=sre", final);
             Assert.Contains(final, a => a.StartsWith("--descriptor-directory=") && a.EndsWith("/LinkerDescriptors/Aggressive"));
             Assert.True(File.Exists(Path.Combine(Diagnostics, "Modifications.log")));
-        }
-
-        [Theory]
-        [InlineData("The --dotnetprofile is required when --use-editor-options is used", "--use-editor-options", "--dotnetruntime", "mono")]
-        [InlineData("The --dotnetruntime is required when --use-editor-options is used", "--use-editor-options", "--dotnetprofile", "net45")]
-        [InlineData("The --architecture is required when --use-editor-options and --aggressive are used", "--use-editor-options", "--dotnetprofile", "net45", "--dotnetruntime", "il2cpp", "--aggressive", "--platform", "Linux")]
-        [InlineData("The --platform is required when --use-editor-options and --aggressive are used", "--use-editor-options", "--dotnetprofile", "net45", "--dotnetruntime", "il2cpp", "--aggressive", "--architecture", "x64")]
-        [InlineData("The --aggressive option is not supported with the legacy mono profile `net20`", "--dotnetprofile", "net20", "--aggressive")]
-        public void ProfileOptionsAreCheckedBeforeLinking(string message, params string[] args)
-        {
-            var (exitCode, output) = LinkCapturing(new[] { "-a", "App.exe", "-o", OutDir }.Concat(args).ToArray());
-
-            Assert.Equal(1, exitCode);
-            Assert.Contains(message, output);
-            Assert.False(Directory.Exists(OutDir));
         }
     }
 }

@@ -124,6 +124,22 @@ public static class Program { public static void Main() { Shape s = new Square()
             Assert.Equal("squarehi0", RunUnderMono(Path.Combine(OutDir, "App.exe")).Trim());
         }
 
+        [Fact]
+        public void AStepFromAnotherAssemblyReadsTheParametersGiven()
+        {
+            var exe = Compile("App.exe", "public static class Program { public static void Main() { } }");
+            var step = Compile("Step.dll", @"
+public class ParamStep : Mono.Linker.Steps.IStep
+{
+    public void Process(Mono.Linker.LinkContext context) { System.Console.WriteLine(context.HasParameter(""greeting"") + context.GetParameter(""greeting"")); }
+}", typeof(Mono.Linker.LinkContext).Assembly.Location);
+
+            var result = LinkCapturing(LinkArgs(exe, "-s", "ParamStep," + step, "-m", "greeting=hello"));
+
+            Assert.Equal(0, result.ExitCode);
+            Assert.Contains("Truehello", result.Output);
+        }
+
         // Before the sweep the step still sees Unused's two virtual methods.
         [Theory]
         [InlineData("+UnitySweepStep:AlreTro.DevirtualizeStep", "finalizedMethods:2")]

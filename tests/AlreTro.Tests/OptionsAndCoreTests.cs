@@ -147,7 +147,7 @@ internal class Internal { public void M() { } }");
         [Fact]
         public void ALinkedMscorlibKeepsWhatTheProgramUsesAndStillRunsIt()
         {
-            var exe = Compile("App.exe", "public static class Program { public static void Main() { System.Console.WriteLine(\"on \" + typeof(object).Assembly.Location); } }");
+            var exe = Compile("App.exe", "public static class Program { public static void Main() { System.Console.WriteLine(typeof(object).Assembly.GetName().Name + \" on \" + typeof(object).Assembly.Location); } }");
 
             Assert.Equal(0, Link("-a", exe, "-d", MonoLib, "-o", OutDir, "-c", "link", "-l", "none"));
 
@@ -168,7 +168,7 @@ internal class Internal { public void M() { } }");
             Process.Start("chmod", $"+x \"{Path.Combine(prefix, "bin", "mono")}\"").WaitForExit();
 
             var output = RunProcess(Path.Combine(prefix, "bin", "mono"), Path.Combine(OutDir, "App.exe"));
-            Assert.Equal("on " + Path.Combine(corlibDir, "mscorlib.dll"), output.Trim());
+            Assert.Equal("mscorlib on " + Path.Combine(corlibDir, "mscorlib.dll"), output.Trim());
         }
 
         [Fact]

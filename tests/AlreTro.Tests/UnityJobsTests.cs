@@ -147,6 +147,7 @@ public static class Program { public static void Main() { new UnityEngine.Rigidb
         {
             var engine = Compile("UnityEngine.dll", UnityEngineSource);
             var lib = Compile("Lib.dll", "[assembly: UnityEngine.Scripting.Preserve] public class LibA { } namespace N { public class LibB { } }", engine);
+            var copied = Compile("Copied.dll", "[UnityEngine.Scripting.Preserve] public class CopiedType { }", engine);
             var user = Compile("User.exe", @"
 using UnityEngine.Scripting;
 public class PreserveBodyAttribute : System.Attribute { }
@@ -168,10 +169,10 @@ public static class Program
 {
     static void Empty() { }
     [PreserveBody] static void Preserved() { Empty(); }
-    public static void Main() { new LibA(); Preserved(); Members.Callback(); Members.Other(); }
-}", engine, lib);
+    public static void Main() { new LibA(); new CopiedType(); Preserved(); Members.Callback(); Members.Other(); }
+}", engine, lib, copied);
 
-            Assert.Equal(0, Link("-a", user, "-d", Dir, "-d", MonoLib, "-o", OutDir, "--used-attrs-only", "--enable-feature", "EmptyNonReturningMethodRemoval"));
+            Assert.Equal(0, Link("-a", user, "-d", Dir, "-d", MonoLib, "-o", OutDir, "--used-attrs-only", "--enable-feature", "EmptyNonReturningMethodRemoval", "-p", "copy,Copied"));
 
             using (var output = ReadOutput("User.exe"))
             {
@@ -189,10 +190,14 @@ public static class Program
                 Assert.True(Has(output, "LibA", ".ctor") && Has(output, "N.LibB", ".ctor"));
             using (var output = ReadOutput("UnityEngine.dll"))
                 Assert.Contains("UnityEngineModuleAssembly", AttributeNames(output));
+            using (var output = ReadOutput("Copied.dll"))
+                Assert.Contains("PreserveAttribute", AttributeNames(output));
 
             Assert.Equal(0, Link("-a", user, "-d", Dir, "-d", MonoLib, "-o", OutDir, "--keep-link-time-attributes"));
             using (var output = ReadOutput("User.exe"))
                 Assert.Empty(LinkTimeAttributes.Except(AttributeNames(output)));
+            using (var output = ReadOutput("Lib.dll"))
+                Assert.DoesNotContain("PreserveAttribute", AttributeNames(output));
         }
 
         [Fact]
@@ -205,7 +210,7 @@ public class Svc
     public int Unused() { return System.Environment.TickCount; }
     public void Forced() { System.Console.WriteLine(""forced body""); }
 }
-public class KeptAll { public void M() { System.Console.WriteLine(""kept body""); } }
+public class KeptAll { public void M() { System.Console.WriteLine(""kept body""); } public class Inner { public void N() { System.Console.WriteLine(""inner body""); } } }
 public class KeptMethods { public void M() { } }
 public static class Program
 {
@@ -214,12 +219,14 @@ public static class Program
         var s = new Svc();
         System.Console.WriteLine(s.Used());
         new KeptAll().M();
+        new KeptAll.Inner().N();
         try { s.Forced(); } catch (System.Exception e) { System.Console.WriteLine(e.Message); }
     }
 }");
             var xml = Write("link.xml", @"<linker><assembly fullname=""App"">
   <type fullname=""Svc""><method name=""Used"" stub=""IfNotUsed""/><method name=""Unused"" stub=""IfNotUsed""/><method name=""Forced"" stub=""Force""/></type>
   <type fullname=""KeptAll"" preserve=""all""><method name=""M"" stub=""Force""/></type>
+  <type fullname=""KeptAll/Inner""><method name=""N"" stub=""Force""/></type>
   <type fullname=""KeptMethods"" preserve=""methods""><method signature=""System.Void M()"" stub=""Force""/></type>
 </assembly></linker>");
 
@@ -233,7 +240,7 @@ public static class Program
                 Assert.Equal(OpCodes.Ldc_I4_S, Method(output, "Svc", "Used").Body.Instructions[0].OpCode);
                 Assert.Equal(OpCodes.Ret, Method(output, "KeptMethods", "M").Body.Instructions[0].OpCode);
             }
-            Assert.Equal($"42\nkept body\n{message}", RunUnderMono(Path.Combine(OutDir, "App.exe")).Trim());
+            Assert.Equal($"42\nkept body\ninner body\n{message}", RunUnderMono(Path.Combine(OutDir, "App.exe")).Trim());
         }
 
         [Fact]

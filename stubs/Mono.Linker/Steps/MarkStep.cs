@@ -23,7 +23,6 @@ namespace Mono.Linker.Steps
         readonly Queue<MethodDefinition> _methodQueue = new Queue<MethodDefinition>();
         readonly HashSet<IMetadataTokenProvider> _seen = new HashSet<IMetadataTokenProvider>();
         readonly HashSet<AssemblyDefinition> _scopesDone = new HashSet<AssemblyDefinition>();
-        readonly HashSet<CustomAttribute> _markedAttributes = new HashSet<CustomAttribute>();
         readonly List<DeferredAttribute> _deferredAttributes = new List<DeferredAttribute>();
 
         static readonly Regex DebuggerDisplayExpression = new Regex(@"\{([^{}]+)\}", RegexOptions.Compiled);
@@ -43,7 +42,6 @@ namespace Mono.Linker.Steps
             _methodQueue.Clear();
             _seen.Clear();
             _scopesDone.Clear();
-            _markedAttributes.Clear();
             _deferredAttributes.Clear();
 
             Initialize();
@@ -464,9 +462,10 @@ namespace Mono.Linker.Steps
 
         protected void MarkCustomAttribute(CustomAttribute ca)
         {
-            if (!_markedAttributes.Add(ca))
+            if (Annotations.IsMarked(ca))
                 return;
 
+            Annotations.Mark(ca);
             MarkMethod(ca.Constructor);
             var attributeType = MarkType(ca.AttributeType);
 
@@ -528,11 +527,34 @@ namespace Mono.Linker.Steps
             var copied = IsCopied(GetAction(ModuleOf(owner).Assembly));
             foreach (var ca in provider.CustomAttributes)
             {
+                if (ca.AttributeType.FullName == "System.Runtime.CompilerServices.PreserveDependencyAttribute" && provider is IMemberDefinition member)
+                    MarkPreservedDependency(ca, member);
+
                 if (copied || ShouldMarkCustomAttribute(ca, provider))
                     MarkCustomAttribute(ca);
                 else if (_context.KeepUsedAttributeTypesOnly)
                     _deferredAttributes.Add(new DeferredAttribute(ca, provider, owner, false));
             }
+        }
+
+        // [PreserveDependency("Name(Param.Type, ...)", "Type", "Assembly")]: the runtime uses the named methods (the ones of
+        // that name, generic arity "`N" and, when given, parameter types) or field of the named type, else of the member's
+        // own type, looked for in the named assembly, else in the member's own (and the core library).
+        void MarkPreservedDependency(CustomAttribute ca, IMemberDefinition member)
+        {
+            var arguments = ca.ConstructorArguments.Select(a => (string)a.Value).ToList();
+            var type = arguments.Count < 2 ? member as TypeDefinition ?? member.DeclaringType
+                : FindTypeByReflectionName(arguments.Count < 3 ? arguments[1] : arguments[1] + ", " + arguments[2], ((MemberReference)member).Module);
+            var open = arguments[0].IndexOf('(');
+            var name = open < 0 ? arguments[0] : arguments[0].Substring(0, open);
+            var parameters = open < 0 ? null : arguments[0].Substring(open + 1).TrimEnd(')').Replace(" ", "");
+            var methods = type?.Methods.Where(m => (m.HasGenericParameters ? m.Name + "`" + m.GenericParameters.Count : m.Name) == name
+                && (parameters == null || string.Join(",", m.Parameters.Select(p => p.ParameterType.FullName)) == parameters)).ToList() ?? new List<MethodDefinition>();
+            foreach (var method in methods)
+                MarkMethod(method);
+
+            if (methods.Count == 0 && MarkField(type?.Fields.FirstOrDefault(f => f.Name == name)) == null)
+                _context.LogMessage(MessageImportance.Low, "No member found for the PreserveDependency \"{0}\" of {1}", string.Join(", ", arguments), member.FullName);
         }
 
         bool MarkDeferredAttributes()
@@ -541,7 +563,7 @@ namespace Mono.Linker.Steps
             for (var i = _deferredAttributes.Count - 1; i >= 0; i--)
             {
                 var deferred = _deferredAttributes[i];
-                if (_markedAttributes.Contains(deferred.Attribute))
+                if (Annotations.IsMarked(deferred.Attribute))
                 {
                     _deferredAttributes.RemoveAt(i);
                     continue;

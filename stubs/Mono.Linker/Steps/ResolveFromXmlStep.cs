@@ -286,7 +286,7 @@ namespace Mono.Linker.Steps
         {
             if (mark)
                 Annotations.Mark(type);
-            if (preserve != TypePreserve.Nothing || !Annotations.IsPreserved(type))
+            if (preserve != TypePreserve.Nothing)
                 Annotations.SetPreserve(type, preserve);
         }
 

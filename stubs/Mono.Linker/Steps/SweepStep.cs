@@ -13,19 +13,16 @@ namespace Mono.Linker.Steps
     //   set or when a written assembly still refers to a type through it, else deleted; its forwarders to unmarked
     //   types are removed;
     // - in the others: unmarked types, fields and methods (ShouldRemove), properties and events left without
-    //   accessors, interface implementations of unmarked interfaces, custom attributes whose constructor is not
-    //   marked (MarkStep marks the constructor of each attribute it keeps), forwarders to unmarked types;
+    //   accessors, interface implementations of unmarked interfaces, custom attributes that MarkStep did not mark
+    //   (each instance is decided on its own), forwarders to unmarked types;
     // - then, in every written linked or saved assembly, the assembly references nothing uses any more
-    //   (ReferenceRemoved), and with cleanupModules the unused module references.
+    //   (ReferenceRemoved), and the unused module references (the one caller asks for them: cleanupModules is true).
     // Copied assemblies are written as they were read, so they are left alone. ElementRemoved is called for removed
     // types (and their nested types), fields, methods, properties, events and forwarders, before they are detached.
     public class SweepStep : BaseStep
     {
-        readonly bool _cleanupModules;
-
-        public SweepStep(bool cleanupModules = true)
+        public SweepStep(bool cleanupModules)
         {
-            _cleanupModules = cleanupModules;
         }
 
         protected override void Process()
@@ -281,7 +278,7 @@ namespace Mono.Linker.Steps
             for (var i = attributes.Count - 1; i >= 0; i--)
             {
                 var constructor = Context.Resolve(attributes[i].Constructor);
-                if (constructor != null && !Annotations.IsMarked(constructor))
+                if (constructor != null && !Annotations.IsMarked(attributes[i]))
                     attributes.RemoveAt(i);
             }
         }
@@ -327,9 +324,6 @@ namespace Mono.Linker.Steps
                     references.RemoveAt(i);
                     ReferenceRemoved(assembly, reference);
                 }
-
-                if (!_cleanupModules)
-                    continue;
 
                 var moduleReferences = module.ModuleReferences;
                 for (var i = moduleReferences.Count - 1; i >= 0; i--)

@@ -129,6 +129,8 @@ namespace AlreTro.Steps.Diagnostic.Reports
                 using (StreamWriter writer = new StreamWriter(linkReportDecompressedPath.ToString()))
                     writer.Write(reader.ReadToEnd());
             }
+            else if (Path.GetFullPath(linkReportPath.Parent) != Path.GetFullPath(Context.DiagnosticsOutputDirectory))
+                linkReportPath.Copy(Context.DiagnosticsOutputDirectory.Combine(linkReportPath.FileName));
 
             string htmlReportPath = (Context.DiagnosticsOutputDirectory.Combine(HtmlReportFileName));
             WriteHtmlTo(htmlReportPath, linkReportDecompressedPath.FileName);
