@@ -133,6 +133,24 @@ public static class Program
             AssertRunsAsBefore();
         }
 
+        // A ?: meeting at a call or at a compare, and a call in a compare, keep their values on every path
+        [Fact]
+        public void InliningAndCleanupEmptyBranchesKeepValuesThatComeFromTwoPaths()
+        {
+            LinkApp(@"
+public static class Program
+{
+    static int Pick(int x) { return 5; }
+    static int F(int v) { System.Console.WriteLine(""F "" + v); return v; }
+    static int Picked(bool f) { return Pick(f ? 1 : 2); }
+    static void Called(int x) { if (x == F(1)) { } }
+    static void Chosen(int x, bool f) { if (x == (f ? 1 : 2)) { } System.Console.WriteLine(""chosen""); }
+    public static void Main() { System.Console.WriteLine(Picked(true) + Picked(false)); Called(7); Chosen(3, true); }
+}",
+                "--enable-feature", "Inlining", "--enable-feature", "CleanupEmptyBranches").Dispose();
+            AssertRunsAsBefore();
+        }
+
         // Only a value pushed by a lone instruction goes with its store: the object a ldfld pops, and the exception a
         // catch starts with, are popped instead
         [Fact]

@@ -27,6 +27,10 @@ namespace AlreTro.Modification.Stack
 				return new LegacyStackEvaluationResult(atPoint, CreateStackItems(forRemove));
 			}
 
+			// the instruction two before is the first value only when the last one pops nothing of its own
+			if (StackCountUtils.PopCountFor(instToRemove2) > 0 && !instToRemove2.IsDup())
+				return LegacyStackEvaluationResult.GetUnknown();
+
 			// pops 2 values, so we need to figure out which one got pushed last, which is harder?
 			forCompare.Add(instToRemove2);
 

@@ -52,6 +52,11 @@ namespace AlreTro.Steps.Modification
                             else
                                 replacement.Add(OpCodes.Pop);
                         }
+                        else
+                        {
+                            replacement.Add(OpCodes.Pop);
+                            replacement.Add(OpCodes.Pop);
+                        }
 
                         if (replacement.Count > 0)
                             editor.Replace(instruction, replacement.ToArray());

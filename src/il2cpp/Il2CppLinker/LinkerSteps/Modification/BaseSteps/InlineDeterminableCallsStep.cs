@@ -46,6 +46,10 @@ namespace AlreTro.Steps.Modification
 					if (evaluationResult.LoadInstructionOtherThanFirstIsTargeted)
 						continue;
 
+					// paths that meet at the call would lose the loads of the other path
+					if (evaluationResult.AllLoadInstructions.Any() && Inspector.Scan.IsTargeted(evaluationResult.CallInstructionItself))
+						continue;
+
 					edits.RemoveInstructionCollection(evaluationResult.AllLoadInstructions);
 					edits.Replace(evaluationResult.CallInstructionItself, info.ReplacementInstruction);
 					return edits.Apply();
