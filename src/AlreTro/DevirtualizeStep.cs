@@ -44,7 +44,7 @@ namespace AlreTro
                     if (operandDefinition == null)
                     {
                         _context.LogMessage("Unable to resolve: " + operand);
-                        break;
+                        continue;
                     }
                     if (!InvokingThisMethodCausesDynamicDispatch(operandDefinition))
                         continue;

@@ -26,8 +26,6 @@ namespace AlreTro.Steps
 
 		protected override void DeleteAssembly(AssemblyDefinition assembly, string directory)
 		{
-			base.DeleteAssembly(assembly, directory);
-
 			var str = GetAssemblyFileName(assembly, directory);
 			if (File.Exists(str))
 			{
@@ -35,6 +33,8 @@ namespace AlreTro.Steps
 				if (assembly.MainModule.MetadataKind == MetadataKind.WindowsMetadata)
 					File.Delete(Path.ChangeExtension(GetAssemblyFileName(assembly, directory), ".dll"));
 			}
+
+			base.DeleteAssembly(assembly, directory);
 		}
 
 		private void CopyDllFileIfNeeded(AssemblyDefinition assembly, string directory)

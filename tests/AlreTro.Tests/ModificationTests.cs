@@ -51,12 +51,15 @@ public static class Program { public static void Main() { int a = 3; bool b = a 
             AssertRunsAsBefore();
         }
 
+        // Two implements one interface method twice, so the call through I<string> has no single target
         [Fact]
         public void InliningReplacesACallReturningAConstantButNotOneThatMayRunAStaticConstructor()
         {
             using (var output = LinkApp(@"
 public static class WithInit { static WithInit() { System.Console.Write(""init ""); } public static int One() { return 1; } }
-public static class Program { public static void Main() { System.Console.WriteLine(Consts.Answer() + WithInit.One()); } }",
+public interface I<T> { int Foo(T t); }
+public class Two : I<int>, I<string> { int I<int>.Foo(int t) { return 3; } int I<string>.Foo(string t) { return 4; } }
+public static class Program { public static void Main() { System.Console.WriteLine(Consts.Answer() + WithInit.One() + ((I<string>)new Two()).Foo("""")); } }",
                 "--enable-feature", "Inlining"))
             {
                 Assert.False(Calls(output, "Main", "Answer"));

@@ -113,12 +113,14 @@ namespace AlreTro.Steps
 				Context.LogMessage($"NonFatalNotImplementedEditException processing : `{method.FullName}`");
 				Context.LogMessage(e.ToString());
 				Context.LogMessage(e.StackTrace);
+				_completed.Add(method);
 			}
 			catch (BadEditException e)
 			{
 				Context.LogMessage(MessageImportance.High, $"BadEditException processing : `{method.FullName}`");
 				Context.LogMessage(MessageImportance.High, e.ToString());
 				Context.LogMessage(MessageImportance.High, e.StackTrace);
+				_completed.Add(method);
 			}
 			catch (AbortedEditException e)
 			{

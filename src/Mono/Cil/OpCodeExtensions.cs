@@ -93,7 +93,7 @@ namespace AlreTro.Modification.Extensions
 
         public static bool IsStoreField(this Code code)
         {
-            return code == Code.Stfld;
+            return code == Code.Stfld || code == Code.Stsfld;
         }
 
         public static bool IsLoadLocal(this OpCode opCode)

@@ -146,7 +146,7 @@ namespace AlreTro
             string directoryName = string.Format("{0}-{1}",
                 DateTime.Now.ToString("yyyy-MM-dd-HH-mm-ss"),
                 randomName);
-            SnapshotOutputDirectory = snapshotTempOutput.Combine(directoryName).DeleteContents();
+            SnapshotOutputDirectory = snapshotTempOutput.Combine(directoryName).EnsureDirectoryExists();
         }
 
         public bool HasAssembly(string name)

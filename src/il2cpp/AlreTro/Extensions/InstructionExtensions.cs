@@ -485,7 +485,7 @@ namespace AlreTro.Modification.Extensions
 		{
 			if (ins.OpCode.Code == Code.Ldc_I8)
 			{
-				value = (ulong) ins.Operand;
+				value = (ulong) (long) ins.Operand;
 				return true;
 			}
 			value = 0UL;

@@ -94,7 +94,7 @@ namespace AlreTro.Modification.Stats
                     if (linkedMethodsOnly && !_context.Annotations.IsMarked(edits.First().Method))
                         continue;
 
-                    removedCount += edits.Sum(item => item.Net);
+                    removedCount -= edits.Sum(item => item.Net);
                 }
             }
             return removedCount;

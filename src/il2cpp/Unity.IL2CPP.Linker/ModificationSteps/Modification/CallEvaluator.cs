@@ -134,9 +134,10 @@ namespace AlreTro.Modification
 
 			// It's theoretically possible to have more than one match (an overload with Foo<int> and Foo<string>)
 			// This only returns a method if there is one.
-			var determinedMethods = overrides.FirstOrDefault(o => o.DeclaringType == resolvedCallType);
-			if (determinedMethods == null)
+			var matchingOverrides = overrides.Where(o => o.DeclaringType == resolvedCallType).ToList();
+			if (matchingOverrides.Count != 1)
 				return false;
+			var determinedMethods = matchingOverrides[0];
 
 			// We need to make sure this resolved method is not also overridden itself.
 			// This can occur in the indeterminate situation in cancellation logic, where we may not know the complete context of an entire type (like an application class and GameObject)

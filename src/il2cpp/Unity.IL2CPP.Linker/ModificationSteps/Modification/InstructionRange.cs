@@ -84,6 +84,9 @@ namespace AlreTro.Modification
 
 		public bool Contains(Instruction ins)
 		{
+			if (Empty)
+				return false;
+
 			return Sequence.Any(i => i == ins);
 		}
 
