@@ -196,8 +196,12 @@ namespace AlreTro
         private static ModificationPipeline CreateModificationPipeline(UnityLinkContext context)
         {
             var pipeline = new ModificationPipeline();
-            var stepTypes = typeof(BaseMethodModificationStep).Assembly.GetTypes()
-                .Where(t => t.IsSubclassOf(typeof(BaseMethodModificationStep)) && !t.IsAbstract);
+            var stepTypes = new[]
+            {
+                typeof(InlineDeterminableCallsStep), typeof(ConstantCompareReductionStep), typeof(EmptyNonReturningMethodRemovalStep),
+                typeof(EmptyScopeRemovalStep), typeof(InlineGettersStep), typeof(InlineSettersStep), typeof(UnreachableBranchRemovalStep),
+                typeof(ArchitectureFixingStep), typeof(CleanupEmptyBranchesStep), typeof(CleanupStrandedUnusedStoresStep), typeof(CleanupUnusedLocalsStep)
+            };
             foreach (var stepType in stepTypes)
             {
                 if (stepType == typeof(ArchitectureFixingStep) && context.Architecture == null)
