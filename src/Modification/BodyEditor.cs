@@ -133,7 +133,7 @@ namespace AlreTro.Modification
                 return PassResult.NoneAvailable;
 
             IModificationAction currentAction = null;
-            var capturedAction = default(Stats.BaseAppliedAction);
+            Stats.BaseAppliedAction capturedAction = null;
             try
             {
                 var appliedActions = new List<Stats.BaseAppliedAction>();

@@ -43,9 +43,9 @@ namespace AlreTro.Modification
 
 		public ReadOnlyCollection<Instruction> TargetedBy(Instruction ins)
 		{
-			if (InstructionsTargetted.TryGetValue(ins, out var writes))
+			if (InstructionsTargetted.TryGetValue(ins, out var targeting))
 			{
-				return writes.AsReadOnly();
+				return targeting.AsReadOnly();
 			}
 
 			return new Instruction[] {}.AsReadOnlyPortable();

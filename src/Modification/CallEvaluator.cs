@@ -137,15 +137,15 @@ namespace AlreTro.Modification
 			var matchingOverrides = overrides.Where(o => o.DeclaringType == resolvedCallType).ToList();
 			if (matchingOverrides.Count != 1)
 				return false;
-			var determinedMethods = matchingOverrides[0];
+			var determinedMethod = matchingOverrides[0];
 
 			// We need to make sure this resolved method is not also overridden itself.
 			// This can occur in the indeterminate situation in cancellation logic, where we may not know the complete context of an entire type (like an application class and GameObject)
-			var finalOverrides = _context.Annotations.GetOverrides(determinedMethods);
+			var finalOverrides = _context.Annotations.GetOverrides(determinedMethod);
 			if (finalOverrides != null && finalOverrides.Count > 0)
 				return false;
 
-			determinedCall = determinedMethods;
+			determinedCall = determinedMethod;
 			return true;
 		}
 	}

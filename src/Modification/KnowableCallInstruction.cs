@@ -11,7 +11,7 @@ namespace AlreTro.Modification
 
 		public KnowableCallInstruction(CallInstruction ins, MethodDefinition known)
 		{
-			this.CallInstruction = ins;
+			CallInstruction = ins;
 			Known = known;
 		}
 

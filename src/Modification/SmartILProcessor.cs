@@ -19,7 +19,7 @@ namespace AlreTro.Modification
 
 		public void Replace(Instruction target, ReplacementInstruction replacement)
 		{
-			Replace(target, this.Create(replacement));
+			Replace(target, Create(replacement));
 		}
 
 		public void Replace(Instruction target, Instruction replacement)
@@ -53,7 +53,7 @@ namespace AlreTro.Modification
 
 		public void ReduceRange(InstructionRange range, ReplacementInstruction replacement)
 		{
-			ReduceRange(range, this.Create(replacement));
+			ReduceRange(range, Create(replacement));
 		}
 		
 		public void ReduceRange(InstructionRange range, Instruction replacement)
@@ -153,7 +153,6 @@ namespace AlreTro.Modification
 
 		public void RemoveLocal(VariableDefinition variable)
 		{
-			var removedVariable = variable;
 			// now find any load/store that uses this local
 			var loadStoreInstructionsUsingLocal = Processor.Body.Instructions
 				.Where(ins => ins.IsLoadOrStoreLocal())
@@ -165,7 +164,7 @@ namespace AlreTro.Modification
 			if (variables.Contains(variable))
 				throw new AbortedEditException($"Attempting to remove local {variable} that is still used by one or more instructions");
 
-			Processor.Body.Variables.Remove(removedVariable);
+			Processor.Body.Variables.Remove(variable);
 
 			for (var i = 0; i < loadStoreInstructionsUsingLocal.Length; i++)
 			{
@@ -197,9 +196,9 @@ namespace AlreTro.Modification
 						}
 					}
 				}
-				else if (instruction.Operand is VariableDefinition varToRemove && instruction.OpCode.Code != Code.Ldloca && instruction.OpCode.Code != Code.Ldloca_S)
+				else if (instruction.Operand is VariableDefinition usedVariable && instruction.OpCode.Code != Code.Ldloca && instruction.OpCode.Code != Code.Ldloca_S)
 				{
-					switch (varToRemove.Index)
+					switch (usedVariable.Index)
 					{
 						case 0:
 							instruction.OpCode = instruction.IsStoreLocal() ? OpCodes.Stloc_0 : OpCodes.Ldloc_0;
@@ -293,7 +292,7 @@ namespace AlreTro.Modification
 			Processor.Body.ExceptionHandlers.Clear();
 
 			foreach (var ins in replacementInstructions)
-				Processor.Body.Instructions.Add(this.Create(ins));
+				Processor.Body.Instructions.Add(Create(ins));
 		}
 
 		public Instruction Create(ReplacementInstruction replacementInstruction)
@@ -312,7 +311,7 @@ namespace AlreTro.Modification
 			var handlers = Processor.Body.ExceptionHandlers.ToBetterHandlers();
 			//collect all handlers which will be removed due to the range being removed
 			var all = new HashSet<BetterExceptionHandler>();
-			var finallyExceptionsToRemove = new List<ExceptionHandler>();
+			var handlersToRemove = new List<ExceptionHandler>();
 
 			foreach (var instructionBeingRemoved in rangeBeingRemoved.Sequence)
 				foreach (var overlappingException in
@@ -323,15 +322,15 @@ namespace AlreTro.Modification
 					if (instructionBeingRemoved.IsEndFinally() && overlappingException.IsFinally() &&
 						overlappingException.Range.End == instructionBeingRemoved)
 						//we need to mark the try/finally itself as needing to be removed
-						finallyExceptionsToRemove.Add(overlappingException.Handler);
+						handlersToRemove.Add(overlappingException.Handler);
 				}
 
 			foreach (var handler in all)
 				//if it's not already added add it
-				if (handler.Range.IsWithin(rangeBeingRemoved) && !finallyExceptionsToRemove.Contains(handler.Handler))
-					finallyExceptionsToRemove.Add(handler.Handler);
+				if (handler.Range.IsWithin(rangeBeingRemoved) && !handlersToRemove.Contains(handler.Handler))
+					handlersToRemove.Add(handler.Handler);
 
-			return finallyExceptionsToRemove;
+			return handlersToRemove;
 		}
 
 		private void RemoveExceptionHandlers(List<ExceptionHandler> handlersToRemove)

@@ -9,12 +9,12 @@ namespace AlreTro.Modification.Actions
 {
     internal static class ReduceRange
     {
-        class ReduceRange1 : IModificationAction
+        class ReduceRangeToReplacement : IModificationAction
         {
             private readonly InstructionRange _range;
             private readonly ReplacementInstruction _replacement;
 
-            public ReduceRange1(InstructionRange range, ReplacementInstruction replacement)
+            public ReduceRangeToReplacement(InstructionRange range, ReplacementInstruction replacement)
             {
                 _range = range;
                 _replacement = replacement;
@@ -49,12 +49,12 @@ namespace AlreTro.Modification.Actions
             }
         }
 
-        class ReduceRange2 : IModificationAction
+        class ReduceRangeToInstruction : IModificationAction
         {
             private readonly InstructionRange _range;
             private readonly Instruction _replacement;
 
-            public ReduceRange2(InstructionRange range, Instruction replacement)
+            public ReduceRangeToInstruction(InstructionRange range, Instruction replacement)
             {
                 _range = range;
                 _replacement = replacement;
@@ -75,17 +75,17 @@ namespace AlreTro.Modification.Actions
 
         public static IModificationAction Create(InstructionRange range, OpCode replacementOpCode, object replacementOperand = null)
         {
-            return new ReduceRange1(range, new ReplacementInstruction(replacementOpCode, replacementOperand));
+            return new ReduceRangeToReplacement(range, new ReplacementInstruction(replacementOpCode, replacementOperand));
         }
 
         public static IModificationAction Create(InstructionRange range, ReplacementInstruction replacement)
         {
-            return new ReduceRange1(range, replacement);
+            return new ReduceRangeToReplacement(range, replacement);
         }
 
         public static IModificationAction Create(InstructionRange range, Instruction replacement)
         {
-            return new ReduceRange2(range, replacement);
+            return new ReduceRangeToInstruction(range, replacement);
         }
     }
 }

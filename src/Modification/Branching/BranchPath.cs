@@ -7,13 +7,13 @@ namespace AlreTro.Modification.Branching
     public class BranchPath
     {
         /// <summary>
-        /// The instruction a branch instruction points to
+        /// The branch instruction
         /// </summary>
         public readonly Instruction Branch;
 
         /// <summary>
-        /// The instruction that immediately follows the branch instruction in control flow if it doesn't branch
-        /// to the Branch instruction.
+        /// The instruction control goes to from the branch instruction on this path: a target it branches to, or the
+        /// instruction that immediately follows it if it doesn't branch.
         /// </summary>
         public readonly Instruction Next;
 
@@ -28,11 +28,11 @@ namespace AlreTro.Modification.Branching
             if (obj == null)
                 return false;
 
-            var target = obj as BranchPath;
-            if (target == null)
+            var other = obj as BranchPath;
+            if (other == null)
                 return false;
 
-            return Branch == target.Branch && Next == target.Next;
+            return Branch == other.Branch && Next == other.Next;
         }
 
         public override int GetHashCode()

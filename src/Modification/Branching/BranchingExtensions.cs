@@ -127,8 +127,8 @@ namespace AlreTro.Modification.Branching
             if (switchTargets == null)
                 yield break;
 
-            foreach (var toBranchOutcome in switchTargets)
-                yield return new BranchPath(branchInstruction, toBranchOutcome);
+            foreach (var switchTarget in switchTargets)
+                yield return new BranchPath(branchInstruction, switchTarget);
         }
 	}
 }

@@ -85,12 +85,12 @@ namespace AlreTro.Modification.ExceptionHandlers
             var allTryRanges = new List<InstructionRange>();
             for (var i = 0; i < handlers.Count; ++i)
             {
-                var block = handlers[i];
-                var previousBlock = i == 0?null:handlers[i - 1];
-                if (previousBlock != null && block.TryStart == previousBlock.TryStart && block.TryEnd == previousBlock.TryEnd)
+                var handler = handlers[i];
+                var previousHandler = i == 0?null:handlers[i - 1];
+                if (previousHandler != null && handler.TryStart == previousHandler.TryStart && handler.TryEnd == previousHandler.TryEnd)
                     allTryRanges.Add(allTryRanges[i - 1]);
                 else
-                    allTryRanges.Add(new InstructionRange(block.TryStart, block.TryEnd.Previous));
+                    allTryRanges.Add(new InstructionRange(handler.TryStart, handler.TryEnd.Previous));
             }
             return allTryRanges;
         }

@@ -29,20 +29,18 @@ namespace AlreTro.Modification.Extensions
 
 		public static IEnumerable<Instruction> CollectForwardUntil(this Instruction start, Instruction end)
 		{
-			Instruction reference = start;
 			Instruction next = start;
-			yield return reference;
-			while ((object) next != (object) end)
+			yield return start;
+			while (next != end)
 			{
 				next = next.Next;
 				if (next == null)
 				{
 					if (end == null)
 						yield break;
-					throw new InvalidOperationException(string.Format("No path from start {0} leads to end {1}", (object) start, (object) end));
+					throw new InvalidOperationException(string.Format("No path from start {0} leads to end {1}", start, end));
 				}
-				reference = next;
-				yield return reference;
+				yield return next;
 			}
 		}
 
@@ -62,7 +60,7 @@ namespace AlreTro.Modification.Extensions
 
 		public static bool IsConstrained(this Instruction ins)
 		{
-			return (int) ins.OpCode.Code == (int) Code.Constrained;
+			return ins.OpCode.Code == Code.Constrained;
 		}
 
 		public static bool IsDup(this Instruction ins)
@@ -72,7 +70,7 @@ namespace AlreTro.Modification.Extensions
 
 		public static bool IsInitObj(this Instruction ins)
 		{
-			return (int) ins.OpCode.Code == (int) Code.Initobj;
+			return ins.OpCode.Code == Code.Initobj;
 		}
 
 		public static bool IsPop(this Instruction ins)
@@ -87,7 +85,7 @@ namespace AlreTro.Modification.Extensions
 
 		public static bool IsNewArr(this Instruction ins)
 		{
-			return (int) ins.OpCode.Code == (int) Code.Newarr;
+			return ins.OpCode.Code == Code.Newarr;
 		}
 
 		public static bool CallsAMethod(this Instruction ins)
@@ -99,9 +97,9 @@ namespace AlreTro.Modification.Extensions
 
 		public static bool RangeContainsTry(this Instruction start, Instruction end)
 		{
-			for (Instruction ins = start; (object) ins != (object) end; ins = ins.Next)
+			for (Instruction ins = start; ins != end; ins = ins.Next)
 			{
-				if ((int) ins.OpCode.Code != (int) Code.Leave && (int) ins.OpCode.Code != (int) Code.Leave_S && (int) ins.OpCode.Code != (int) Code.Rethrow)
+				if (ins.OpCode.Code != Code.Leave && ins.OpCode.Code != Code.Leave_S && ins.OpCode.Code != Code.Rethrow)
 					continue;
 				return true;
 			}
@@ -112,7 +110,7 @@ namespace AlreTro.Modification.Extensions
 		{
 			if (target == null)
 				throw new ArgumentNullException("target");
-			return instructions.VisitInstructionsTargetingInstructions(((by, targetIns) => (object) target == (object) targetIns), TargetedInstruction.Create);
+			return instructions.VisitInstructionsTargetingInstructions(((by, targetIns) => target == targetIns), TargetedInstruction.Create);
 		}
 
 		public static IEnumerable<TargetedInstruction> TargetedInstructions(this IEnumerable<Instruction> instructions)
@@ -124,7 +122,7 @@ namespace AlreTro.Modification.Extensions
 		{
 			if (target == null)
 				throw new ArgumentNullException("target");
-			return instructions.VisitInstructionsTargetingInstructions(((by, targetIns) => (object) target == (object) targetIns), ((by, targetIns, index, byTargets) => by));
+			return instructions.VisitInstructionsTargetingInstructions(((by, targetIns) => target == targetIns), ((by, targetIns, index, byTargets) => by));
 		}
 
 		private static IEnumerable<TResult> VisitInstructionsTargetingInstructions<TResult>(
@@ -140,7 +138,7 @@ namespace AlreTro.Modification.Extensions
 					{
 						Instruction operand = (Instruction) instruction.Operand;
 						if (include(instruction, operand))
-							yield return createResult(instruction, operand, -1, (Instruction[]) null);
+							yield return createResult(instruction, operand, -1, null);
 					}
 					else if (instruction.Operand.GetType().IsArray)
 					{
@@ -275,9 +273,9 @@ namespace AlreTro.Modification.Extensions
 		{
 			if (other == null)
 				throw new ArgumentNullException("other");
-			for (Instruction prev = other.Next; prev != null; prev = prev.Next)
+			for (Instruction following = other.Next; following != null; following = following.Next)
 			{
-				if ((object) prev == (object) ins)
+				if (following == ins)
 					return true;
 			}
 			return false;
@@ -287,9 +285,9 @@ namespace AlreTro.Modification.Extensions
 		{
 			if (other == null)
 				throw new ArgumentNullException("other");
-			for (Instruction next = other.Previous; next != null; next = next.Previous)
+			for (Instruction preceding = other.Previous; preceding != null; preceding = preceding.Previous)
 			{
-				if ((object) next == (object) ins)
+				if (preceding == ins)
 					return true;
 			}
 			return false;
@@ -297,7 +295,7 @@ namespace AlreTro.Modification.Extensions
 
 		public static bool IsInRange(this Instruction ins, Instruction start, Instruction end)
 		{
-			if ((object) ins == (object) start || (object) ins == (object) end)
+			if (ins == start || ins == end)
 				return true;
 			if (ins.OccursAfter(start))
 				return ins.OccursBefore(end);
@@ -362,7 +360,7 @@ namespace AlreTro.Modification.Extensions
 		public static StatsInstruction ToStats(this Instruction ins)
 		{
 			if (ins == null)
-				return (StatsInstruction) null;
+				return null;
 			return new StatsInstruction(ins);
 		}
 
@@ -419,7 +417,7 @@ namespace AlreTro.Modification.Extensions
 					value = (int) ins.Operand;
 					return true;
 				case Code.Ldc_I4_S:
-					value = (int) (sbyte) ins.Operand;
+					value = (sbyte) ins.Operand;
 					return true;
 				default:
 					value = 0;
@@ -741,24 +739,24 @@ namespace AlreTro.Modification.Extensions
 				case Code.Starg:
 					return ((ParameterReference) ins.Operand).Index;
 				default:
-					throw new ArgumentException(string.Format("Instruction `{0}` does not have a load or store index", (object) ins));
+					throw new ArgumentException(string.Format("Instruction `{0}` does not have a load or store index", ins));
 			}
 		}
 
 		public static IEnumerable<Instruction> TargetedBy(this Instruction ins)
 		{
-			for (Instruction prev = ins.BeginningOfBody(); prev != null; prev = prev.Next)
+			for (Instruction candidate = ins.BeginningOfBody(); candidate != null; candidate = candidate.Next)
 			{
-				if ((object) prev != (object) ins && prev.IsBranch() && (object) prev.Operand == (object) ins)
-					yield return prev;
+				if (candidate != ins && candidate.IsBranch() && candidate.Operand == ins)
+					yield return candidate;
 			}
 		}
 
 		public static bool Targeted(this Instruction ins)
 		{
-			for (Instruction prev = ins.BeginningOfBody(); prev != null; prev = prev.Next)
+			for (Instruction candidate = ins.BeginningOfBody(); candidate != null; candidate = candidate.Next)
 			{
-				if ((object) prev != (object) ins && prev.IsBranch() && (object) prev.Operand == (object) ins)
+				if (candidate != ins && candidate.IsBranch() && candidate.Operand == ins)
 					return true;
 			}
 			return false;
@@ -816,14 +814,14 @@ namespace AlreTro.Modification.Extensions
 
 		public static bool IsLeave(this Instruction ins)
 		{
-			if ((int) ins.OpCode.Code != (int) Code.Leave)
-				return (int) ins.OpCode.Code == (int) Code.Leave_S;
+			if (ins.OpCode.Code != Code.Leave)
+				return ins.OpCode.Code == Code.Leave_S;
 			return true;
 		}
 
 		public static bool IsEndFinally(this Instruction ins)
 		{
-			return (int) ins.OpCode.Code == (int) Code.Endfinally;
+			return ins.OpCode.Code == Code.Endfinally;
 		}
 
 		public static bool IsNoOp(this Instruction ins)

@@ -33,7 +33,7 @@ namespace AlreTro.Modification.Stack
         public StackEvaluationResultForCall EvaluateForCall(CallInstruction call)
         {
             var instruction = call.Instruction;
-            var methodResolved = call.Method;
+            var method = call.Method;
 
             if (!instruction.IsCallOrCallVirt())
                 throw new ArgumentException($"{instruction} was not a call instruction");
@@ -47,7 +47,7 @@ namespace AlreTro.Modification.Stack
 
             var netStackCount = StackCountUtils.NetStackCountFor(callResult);
 
-            var expectedCountForCall = methodResolved.ReturnType.IsVoid() ? 0 : 1;
+            var expectedCountForCall = method.ReturnType.IsVoid() ? 0 : 1;
             if (netStackCount != expectedCountForCall)
             {
                 // the stack count can never not match, assuming a properly written IL instruction

@@ -62,9 +62,9 @@ namespace AlreTro.Modification.Stack
 				if (CurrentCollectionComplete)
 					return "Ready";
 
-				var keptDetailsForProof = _collectorStack.Peek();
+				var currentCollector = _collectorStack.Peek();
 
-				return string.Format("Iterating {0} of {1}", keptDetailsForProof.CurrentCount, keptDetailsForProof.TotalCount);
+				return string.Format("Iterating {0} of {1}", currentCollector.CurrentCount, currentCollector.TotalCount);
 			}
 		}
 
@@ -122,9 +122,9 @@ namespace AlreTro.Modification.Stack
 			throw new ArgumentException(string.Format("Unhandled collector type : {0}", collector.CollectorType));
 		}
 
-		public void BeginCollector(CollectorType handler, int count)
+		public void BeginCollector(CollectorType collectorType, int count)
 		{
-			_collectorStack.Push(new CollectionStackCollector(Needle.Current, count, handler));
+			_collectorStack.Push(new CollectionStackCollector(Needle.Current, count, collectorType));
 			Needle.Advance();
 		}
 

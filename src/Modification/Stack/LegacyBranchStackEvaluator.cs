@@ -42,8 +42,7 @@ namespace AlreTro.Modification.Stack
 			foreach (var instruction in branches)
 				forRemove.Add(instruction.Previous);
 
-			var result = new LegacyStackEvaluationResult(atPoint, CreateStackItems(forRemove), CreateStackItems(forCompare));
-			return result;
+			return new LegacyStackEvaluationResult(atPoint, CreateStackItems(forRemove), CreateStackItems(forCompare));
 		}
 
 		static LegacyStackItem[] CreateStackItems(IEnumerable<Instruction> forRemove)

@@ -192,8 +192,7 @@ namespace AlreTro.Modification.Stack
 		/// </summary>
 		public static StackEvaluationResultForCall GetUnknown(IBodyInspector inspector, CallInstruction callInstruction)
 		{
-			var result = new StackEvaluationResultForCall(inspector, callInstruction);
-			return result;
+			return new StackEvaluationResultForCall(inspector, callInstruction);
 		}
 	}
 }

@@ -49,9 +49,9 @@ namespace AlreTro.Modification.Stack
 
 			if (instruction.Operand != null)
 			{
-				var sourceOfThisMethod = instruction.Operand as MethodReference;
-				if (sourceOfThisMethod != null)
-					return GetPushTypeForMethod(instruction, sourceOfThisMethod);
+				var calledMethod = instruction.Operand as MethodReference;
+				if (calledMethod != null)
+					return GetPushTypeForMethod(instruction, calledMethod);
 				var t = instruction.Operand as TypeReference;
 				if (t != null)
 					return t;
@@ -81,12 +81,12 @@ namespace AlreTro.Modification.Stack
 			return null;
 		}
 
-		private static TypeReference GetPushTypeForMethod(Instruction instruction, MethodReference sourceOfThisMethod)
+		private static TypeReference GetPushTypeForMethod(Instruction instruction, MethodReference calledMethod)
 		{
 			if (instruction.OpCode.Code == Code.Newobj)
-				return sourceOfThisMethod.DeclaringType;
+				return calledMethod.DeclaringType;
 			if (instruction.IsCallOrCallVirt())
-				return sourceOfThisMethod.ReturnType;
+				return calledMethod.ReturnType;
 			return null;
 		}
 
