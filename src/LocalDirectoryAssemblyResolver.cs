@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Threading;
 using Mono.Cecil;
 
 namespace AlreTro
@@ -13,20 +12,13 @@ namespace AlreTro
     public abstract class LocalDirectoryAssemblyResolver : Mono.Linker.AssemblyResolver
     {
         protected LocalDirectoryAssemblyResolver()
-            : base()
         {
         }
-
-        [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
-        ReaderParameters m_readerParameters;
 
         /// <summary>
         /// The reader parameters used to control the loading of the Assemblies.
         /// </summary>
-        internal ReaderParameters ReaderParameters
-        {
-            get => m_readerParameters; set => m_readerParameters = value;
-        }
+        internal ReaderParameters ReaderParameters { get; set; }
 
         /// <summary>
         /// Resolve an AssemblyNameReference name into an AssemblyDefinition.
@@ -50,15 +42,15 @@ namespace AlreTro
                 throw new ArgumentNullException("name");
 
             if (parameters == null)
-                parameters = this.ReaderParameters ?? new ReaderParameters();
+                parameters = ReaderParameters ?? new ReaderParameters();
 
             var asm = SearchDirectory(name, GetSearchDirectories(), parameters);
             if (asm != null)
                 return asm;
 
-            if (this.ResolveFailureEvent != null)
+            if (ResolveFailure != null)
             {
-                asm = this.ResolveFailureEvent(this, name);
+                asm = ResolveFailure(this, name);
 
                 if (asm != null)
                     return asm;
@@ -121,36 +113,10 @@ namespace AlreTro
             return Resolve(AssemblyNameReference.Parse(fullName), parameters);
         }
 
-        [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
-        AssemblyResolveEventHandler ResolveFailureEvent;
-
         /// <summary>
         /// Attempt to resolve an assembly that could not be found
         /// </summary>
-        public event AssemblyResolveEventHandler ResolveFailure
-        {
-            add
-            {
-                AssemblyResolveEventHandler evt;
-                AssemblyResolveEventHandler curr = ResolveFailureEvent;
-                do
-                {
-                    evt = curr;
-                    curr = Interlocked.CompareExchange(ref ResolveFailureEvent, (AssemblyResolveEventHandler)Delegate.Combine(evt, value), curr);
-                } while (curr != evt);
-            }
-
-            remove
-            {
-                AssemblyResolveEventHandler evt;
-                AssemblyResolveEventHandler curr = ResolveFailureEvent;
-                do
-                {
-                    evt = curr;
-                    curr = Interlocked.CompareExchange(ref ResolveFailureEvent, (AssemblyResolveEventHandler)Delegate.Remove(evt, value), curr);
-                } while (curr != evt);
-            }
-        }
+        public event AssemblyResolveEventHandler ResolveFailure;
 
 
         /// <summary>

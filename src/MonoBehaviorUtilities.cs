@@ -23,7 +23,7 @@ namespace AlreTro
             if (baseDefinition == null)
                 throw new StrippingResolutionBaseTypeException(type.BaseType, type, context);
 
-            return IsMonoBehaviourOrScriptableObject(context, type.BaseType.Resolve());
+            return IsMonoBehaviourOrScriptableObject(context, baseDefinition);
         }
 
         public static bool IsMonoBehaviorTypeThatShouldHaveAllFieldsAndMethodsPreserved(UnityLinkContext context, TypeDefinition type)
@@ -53,12 +53,8 @@ namespace AlreTro
 
         public static TypeDefinition FindMonoBehaviour(UnityLinkContext context)
         {
-            var seenAssemblyDefs = new System.Collections.Generic.HashSet<AssemblyDefinition>();
-            var assemblies = context.GetAssemblies();
-
-            foreach (var assemblyDef in assemblies)
+            foreach (var assemblyDef in context.GetAssemblies())
             {
-                seenAssemblyDefs.Add(assemblyDef);
                 var monoBehaviorDef = assemblyDef.MainModule.Types.FirstOrDefault(t => t.FullName == MonoBehaviourFullName);
                 if (monoBehaviorDef != null)
                     return monoBehaviorDef;

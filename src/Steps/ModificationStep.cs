@@ -84,8 +84,8 @@ namespace AlreTro.Steps
 				if (reprocessing && _waitingOnDependenciesTable.TryGetValue(method, out var dependencies))
 					dependencies.Clear();
 
-				var context = new MethodModificationContext(Context, method);
-				var outcome = _pipeline.Apply(Context, this, context, context);
+				var methodContext = new MethodModificationContext(Context, method);
+				var outcome = _pipeline.Apply(Context, this, methodContext, methodContext);
 				if (outcome == PassResult.Modified)
 				{
 					Enqueue(method);
@@ -183,11 +183,11 @@ namespace AlreTro.Steps
 				_reprocessing.AddFirst(m);
 		}
 
-		private void EnqueueDependencies(MethodDefinition completed)
+		private void EnqueueDependencies(MethodDefinition method)
 		{
-			if (_waitingOnDependenciesTable.TryGetValue(completed, out var dependencies) && dependencies.Count > 0)
+			if (_waitingOnDependenciesTable.TryGetValue(method, out var dependencies) && dependencies.Count > 0)
 			{
-				Enqueue(completed);
+				Enqueue(method);
 				EnqueueFront(dependencies.Where(CouldBeProcessedFurther));
 			}
 		}

@@ -47,8 +47,7 @@ namespace AlreTro.Steps
 			{
 				foreach (var assemblyPath in _unityRootAssemblyPaths)
 				{
-					var assembly = ResolvePath(assemblyPath);
-					yield return assembly;
+					yield return ResolvePath(assemblyPath);
 				}
 			}
 		}

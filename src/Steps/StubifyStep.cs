@@ -28,22 +28,22 @@ namespace AlreTro.Steps
 
 		private void ProcessStubbedMethods()
 		{
-			foreach (var method in Annotations.StubbedTokens.Where(token => token.Key is MethodDefinition))
+			foreach (var stubbedToken in Annotations.StubbedTokens.Where(token => token.Key is MethodDefinition))
 			{
-				if (Annotations.IsMarked(method.Key) && method.Value == StubAction.IfNotUsed)
+				if (Annotations.IsMarked(stubbedToken.Key) && stubbedToken.Value == StubAction.IfNotUsed)
 				{
 					// if the method was marked, it will be processed normally
 					// its marked status will get checked during the modification step
 					continue;
 				}
 
-				if (method.Value == StubAction.Always)
+				if (stubbedToken.Value == StubAction.Always)
 				{
 					// already processed in AddStubsStep
 					continue;
 				}
 
-				var stubMethod = (MethodDefinition)method.Key;
+				var stubMethod = (MethodDefinition)stubbedToken.Key;
 				var effectivePreservation = GetFirstPreservation(stubMethod.DeclaringType);
 				if (effectivePreservation == TypePreserve.Methods || effectivePreservation == TypePreserve.All)
 				{

@@ -13,7 +13,7 @@ namespace AlreTro.Steps
 {
 	public class UnityMarkStep : MarkStep, IMarkStepCallbacks
 	{
-		public UnityMarkStep() : base()
+		public UnityMarkStep()
 		{
 		}
 
@@ -148,16 +148,16 @@ namespace AlreTro.Steps
 			return base.ShouldMarkCustomAttribute(ca, provider);
 		}
 
-		protected override bool ShouldMarkTopLevelCustomAttribute(AttributeProviderPair ala, MethodDefinition resolvedConstructor)
+		protected override bool ShouldMarkTopLevelCustomAttribute(AttributeProviderPair app, MethodDefinition resolvedConstructor)
 		{
-			var type = ala.Attribute.AttributeType;
+			var type = app.Attribute.AttributeType;
 			if (ResolveFromPreserveAttribute.IsPreserveAttribute(type))
 				return false;
 
 			if (AssemblyUtils.IsUnityEngineModuleAttributeType(type))
 				return true;
 
-			return base.ShouldMarkTopLevelCustomAttribute(ala, resolvedConstructor);
+			return base.ShouldMarkTopLevelCustomAttribute(app, resolvedConstructor);
 		}
 
 		protected override void MarkThingsUsedViaReflection(MethodBody body)

@@ -8,7 +8,7 @@ namespace AlreTro.Steps
 {
 	public class UnityOutputStep : OutputStep 
 	{
-		public UnityOutputStep() : base()
+		public UnityOutputStep()
 		{
 		}
 
@@ -26,8 +26,8 @@ namespace AlreTro.Steps
 
 		protected override void DeleteAssembly(AssemblyDefinition assembly, string directory)
 		{
-			var str = GetAssemblyFileName(assembly, directory);
-			if (File.Exists(str))
+			var fileName = GetAssemblyFileName(assembly, directory);
+			if (File.Exists(fileName))
 			{
 				// Handle the case of a winmd output assembly - the accompanying .dll is deleted too.
 				if (assembly.MainModule.MetadataKind == MetadataKind.WindowsMetadata)

@@ -16,7 +16,7 @@ namespace AlreTro.Steps
         public UnityResolveFromXmlStep(string file)
             : base(new XPathDocument(file), file)
         {
-            this._file = file;
+            _file = file;
         }
 
         public UnityResolveFromXmlStep(XPathDocument document, string xmlDocumentLocation, bool forceInclude)
@@ -90,18 +90,18 @@ namespace AlreTro.Steps
         {
             string attribute = GetAttribute(nav, _ignoreIfMissing);
 
-            int xmlFalse = 0;
-            int.TryParse(attribute, out xmlFalse);
-            return xmlFalse != 0;
+            int value = 0;
+            int.TryParse(attribute, out value);
+            return value != 0;
         }
 
         static bool GetIgnoreIfUnreferenced(XPathNavigator nav)
         {
             string attribute = GetAttribute(nav, _ignoreIfUnreferenced);
 
-            int xmlFalse = 0;
-            int.TryParse(attribute, out xmlFalse);
-            return xmlFalse != 0;
+            int value = 0;
+            int.TryParse(attribute, out value);
+            return value != 0;
         }
 
         protected override void ProcessMethod(TypeDefinition type, XPathNodeIterator iterator)

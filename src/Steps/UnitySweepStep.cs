@@ -17,7 +17,7 @@ namespace AlreTro.Steps
         public const string SweepReportFileName = "SweepReport.log";
         public const string EntireTypeRemovedLoggingPreFix = "# ENTIRELY # ";
 
-        private readonly Dictionary<string, UnitySweepStep.AssemblySweepStats> _assemblySweepStats = new Dictionary<string, UnitySweepStep.AssemblySweepStats>();
+        private readonly Dictionary<string, AssemblySweepStats> _assemblySweepStats = new Dictionary<string, AssemblySweepStats>();
         private readonly Dictionary<Type, List<string>> _uncategorizedTable = new Dictionary<Type, List<string>>();
 
         public UnitySweepStep() : base(true)
@@ -69,13 +69,13 @@ namespace AlreTro.Steps
                 GetStats(field).AddRemovedField(field);
                 return;
             }
-            List<string> sections = null;
-            if (!_uncategorizedTable.TryGetValue(element.GetType(), out sections))
+            List<string> removedElements = null;
+            if (!_uncategorizedTable.TryGetValue(element.GetType(), out removedElements))
             {
-                sections = new List<string>();
-                _uncategorizedTable[element.GetType()] = sections;
+                removedElements = new List<string>();
+                _uncategorizedTable[element.GetType()] = removedElements;
             }
-            sections.Add(element.ToString());
+            removedElements.Add(element.ToString());
         }
 
         protected override void SweepMethods(Collection<MethodDefinition> methods)

@@ -15,8 +15,8 @@ namespace AlreTro.Steps.Diagnostic
 
             Context.DiagnosticsOutputDirectory.Combine(SnapshotInfoFileName).WriteAllText(captureOutput.Parent);
 
-            (outputPath.Files()).Copy(captureOutput);
-            (outputPath.Directories()).Copy(captureOutput);
+            outputPath.Files().Copy(captureOutput);
+            outputPath.Directories().Copy(captureOutput);
 
             Context.LogMessage();
             Context.LogMessage($"Snapshots captured to : {Context.SnapshotOutputDirectory}");

@@ -17,18 +17,18 @@ namespace AlreTro.Steps.Marking
 
         public override void DoAdditionalProcessing()
         {
-            foreach (var o in Annotations.RequiredByNative)
+            foreach (var provider in Annotations.RequiredByNative)
             {
-                if (Annotations.IsMarked(o))
+                if (Annotations.IsMarked(provider))
                     continue;
 
-                using (Tracer.PushScoped($"RequiredByNative : {o}"))
+                using (Tracer.PushScoped($"RequiredByNative : {provider}"))
                 {
                     FieldDefinition field;
                     PropertyDefinition property;
                     MethodDefinition method;
                     TypeDefinition type;
-                    if ((field = o as FieldDefinition) != null)
+                    if ((field = provider as FieldDefinition) != null)
                     {
                         if (Context.DisableRequiredByNativeForFieldsAndProperties)
                             continue;
@@ -36,7 +36,7 @@ namespace AlreTro.Steps.Marking
                         if (Annotations.IsMarked(field.Module))
                             MarkField(field);
                     }
-                    else if ((property = o as PropertyDefinition) != null)
+                    else if ((property = provider as PropertyDefinition) != null)
                     {
                         if (Context.DisableRequiredByNativeForFieldsAndProperties)
                             continue;
@@ -48,11 +48,11 @@ namespace AlreTro.Steps.Marking
                             MarkMethodIfNotNull(property.SetMethod);
                         }
                     }
-                    else if (o is EventDefinition)
+                    else if (provider is EventDefinition)
                     {
                         throw new NotSupportedException("RequiredByNativeCodeAttribute is not supported on events");
                     }
-                    else if ((method = o as MethodDefinition) != null)
+                    else if ((method = provider as MethodDefinition) != null)
                     {
                         if (Annotations.IsMarked(method.Module))
                         {
@@ -63,7 +63,7 @@ namespace AlreTro.Steps.Marking
                                 var overloads = method.Overloads().ToArray();
                                 if (overloads.Length > 0)
                                 {
-                                    using (Tracer.PushScoped($"RequiredByNative Overload : {o}"))
+                                    using (Tracer.PushScoped($"RequiredByNative Overload : {provider}"))
                                     {
                                         foreach (var overloadedMethod in overloads)
                                             MarkMethod(overloadedMethod);
@@ -72,17 +72,17 @@ namespace AlreTro.Steps.Marking
                             }
                         }
                     }
-                    else if ((type = o as TypeDefinition) != null)
+                    else if ((type = provider as TypeDefinition) != null)
                     {
                         if (Annotations.IsMarked(type.Module))
                             MarkType(type);
                     }
-                    else if (o is ModuleDefinition)
+                    else if (provider is ModuleDefinition)
                         throw new NotSupportedException("RequiredByNativeCodeAttribute is not supported on modules");
-                    else if (o is AssemblyDefinition)
+                    else if (provider is AssemblyDefinition)
                         throw new NotSupportedException("RequiredByNativeCodeAttribute is not supported on assemblies");
                     else
-                        throw new InvalidOperationException($"Unhandled ICustomAttributeProvider type during RequiredByNativeCodeAttribute processing : {o}");
+                        throw new InvalidOperationException($"Unhandled ICustomAttributeProvider type during RequiredByNativeCodeAttribute processing : {provider}");
                 }
             }
         }

@@ -242,8 +242,7 @@ namespace AlreTro.Steps.Marking
                 }
             }
 
-            TypeReference typeReference = type;
-            if (typeReference.IsValueType || type.BaseType == null)
+            if (type.IsValueType || type.BaseType == null)
                 return;
 
             foreach (MethodDefinition method in type.Methods)

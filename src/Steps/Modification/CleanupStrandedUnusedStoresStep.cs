@@ -20,11 +20,11 @@ namespace AlreTro.Steps.Modification
 
                 //only process values stored to variables that only are written once
                 var storesCount = Inspector.Scan.WritesFor(instruction)?.Count;
-                if (storesCount == 1 && storesCount.HasValue)
+                if (storesCount == 1)
                 {
                     //only process values that are never read
                     var loadCount = Inspector.Scan.ReadsFor(instruction)?.Count;
-                    if (loadCount == 0 && loadCount.HasValue)
+                    if (loadCount == 0)
                     {
                         // If the value assigned has side effects, then this cell can't be removed
                         if (Inspector.SideEffectEvaluator.CouldHaveSideEffects(instruction.Previous))

@@ -180,14 +180,14 @@ namespace AlreTro.Steps.Modification
 		{
 			if (tryBlock.TryRange.End.IsLeave() && tryBlock.TryRange.End.IsForwardUnconditionalBranch())
 			{
-				var branch = (Instruction)tryBlock.TryRange.End.Operand;
-				if (branch.IsNoOp())
+				var leaveTarget = (Instruction)tryBlock.TryRange.End.Operand;
+				if (leaveTarget.IsNoOp())
 				{
-					var targetsOfFinalJump = Inspector.Scan.TargetedBy(branch);
-					var leavesOrNonContainedLeaves = targetsOfFinalJump.Where(source => !tryBlock.EntireRange.Contains(source));
+					var branchesToLeaveTarget = Inspector.Scan.TargetedBy(leaveTarget);
+					var leavesOrNonContainedLeaves = branchesToLeaveTarget.Where(source => !tryBlock.EntireRange.Contains(source));
 					if (leavesOrNonContainedLeaves.Any())
 						return;
-					pendingEdits.Remove(branch);
+					pendingEdits.Remove(leaveTarget);
 				}
 			}
 		}

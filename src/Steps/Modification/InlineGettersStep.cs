@@ -51,7 +51,7 @@ namespace AlreTro.Steps.Modification
 					// Static call, instance property - call will have side effects, can't be backward immutable
 					var isStaticCallToInstanceProperty = result.ResolvedFieldDefinition.IsStatic && !result.Method.IsStatic;
 
-					var constructs = !isInstanceCallToStaticProperty;
+					var removeParameterLoads = !isInstanceCallToStaticProperty;
 
 					if (isStaticCallToInstanceProperty)
 					{
@@ -59,7 +59,7 @@ namespace AlreTro.Steps.Modification
 							continue;
 					}
 
-					if (constructs)
+					if (removeParameterLoads)
 					{
 						if (evaluationResult.ParameterInstructionOtherThanFirstIsTargeted)
 							continue;
@@ -76,7 +76,7 @@ namespace AlreTro.Steps.Modification
 						edits.RemoveInstructionCollection(evaluationResult.AllThisInstructions);
 					}
 
-					if (constructs)
+					if (removeParameterLoads)
 					{
 						edits.RemoveInstructionCollection(evaluationResult.AllParameterInstructions);
 					}

@@ -28,7 +28,7 @@ namespace AlreTro.Steps.Resolution
                             MarkProperties(context, new[] { property });
                     }
                     else if (!(provider is FieldDefinition) || !unityContext.DisableRequiredByNativeForFieldsAndProperties)
-                        context.Annotations.Mark((IMetadataTokenProvider)provider);
+                        context.Annotations.Mark(provider);
                 }
             }
         }

@@ -83,8 +83,8 @@ namespace AlreTro.Steps.Resolution
 
         private void EnqueueAllFieldsOf(TypeDefinition typeDefinition)
         {
-            foreach (var nullableField in Utilities.AllFieldsOf(_context, typeDefinition, _processed))
-                MarkAndQueueField(nullableField);
+            foreach (var field in Utilities.AllFieldsOf(_context, typeDefinition, _processed))
+                MarkAndQueueField(field);
         }
 
         private void MarkAndQueueField(FieldDefinition field)

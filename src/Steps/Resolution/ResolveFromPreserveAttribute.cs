@@ -46,9 +46,9 @@ namespace AlreTro.Steps.Resolution
                 MarkTypeForPreserveAttribute(nested, context);
         }
 
-        static bool HasPreserveAttribute(ICustomAttributeProvider type)
+        static bool HasPreserveAttribute(ICustomAttributeProvider provider)
         {
-            return type.CustomAttributes.Any(c => IsPreserveAttribute(c.AttributeType));
+            return provider.CustomAttributes.Any(c => IsPreserveAttribute(c.AttributeType));
         }
 
         public static bool IsPreserveAttribute (TypeReference arg)

@@ -66,8 +66,7 @@ namespace AlreTro.Steps.Diagnostic.Reports
         {
             var result = new System.Collections.Generic.List<string>();
 
-            ReadOnlyHashSet<IMetadataTokenProvider> marked = Annotations.Marked;
-            foreach (IMetadataTokenProvider item in marked.Where(IsAssemblyLinked))
+            foreach (IMetadataTokenProvider item in Annotations.Marked.Where(IsAssemblyLinked))
             {
                 result.Add(GetFormatedName(item));
             }

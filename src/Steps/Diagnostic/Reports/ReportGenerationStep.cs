@@ -132,7 +132,7 @@ namespace AlreTro.Steps.Diagnostic.Reports
             else if (Path.GetFullPath(linkReportPath.Parent) != Path.GetFullPath(Context.DiagnosticsOutputDirectory))
                 linkReportPath.Copy(Context.DiagnosticsOutputDirectory.Combine(linkReportPath.FileName));
 
-            string htmlReportPath = (Context.DiagnosticsOutputDirectory.Combine(HtmlReportFileName));
+            string htmlReportPath = Context.DiagnosticsOutputDirectory.Combine(HtmlReportFileName);
             WriteHtmlTo(htmlReportPath, linkReportDecompressedPath.FileName);
         }
 
