@@ -196,6 +196,7 @@ namespace AlreTro
         private static ModificationPipeline CreateModificationPipeline(UnityLinkContext context)
         {
             var pipeline = new ModificationPipeline();
+            // Every modification step, in the order they run
             var stepTypes = new[]
             {
                 typeof(InlineDeterminableCallsStep), typeof(ConstantCompareReductionStep), typeof(EmptyNonReturningMethodRemovalStep),
